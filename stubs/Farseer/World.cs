@@ -1,0 +1,294 @@
+// Stand-in for Farseer Physics: a small 2D physics of its own, written from what GameplayScreen calls.
+// Sequential impulses on circle contacts, sub-stepped so that nothing moves far in one go.
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+using FarseerPhysics.Collision;
+using FarseerPhysics.Collision.Shapes;
+using FarseerPhysics.Dynamics.Contacts;
+
+namespace FarseerPhysics.Dynamics
+{
+    public struct FixtureProxy
+    {
+        public Fixture Fixture;
+    }
+
+    public delegate void BroadphaseDelegate(ref FixtureProxy proxyA, ref FixtureProxy proxyB);
+
+    public class ContactManager
+    {
+        /// <summary>Raised in each Step for every pair of fixtures whose bounding boxes overlap,
+        /// at least one of them on a dynamic body.</summary>
+        public BroadphaseDelegate OnBroadphaseCollision;
+
+        internal ContactManager() { }
+    }
+
+    public class World
+    {
+        const float Margin = 0.03f;     // a gap this small still counts as touching
+        const float Slop = 0.01f;       // overlap left alone by the position correction
+        const float MaxMove = 0.75f;    // farthest a body may travel in one sub-step
+        const float BaseStep = 1 / 120f;
+        const int VelocityIterations = 8, PositionIterations = 3, MaxSubSteps = 128;
+        const float BigHeight = 100;    // taller static fixtures (the walls) are always tested
+
+        struct Entry { public Fixture F; public Vector2 Min, Max; }
+
+        readonly Vector2 gravity;
+        readonly List<Body> bodies = new List<Body>();
+        readonly Dictionary<long, Contact> contacts = new Dictionary<long, Contact>();
+        readonly List<Entry> statics = new List<Entry>(), bigStatics = new List<Entry>();
+        readonly List<Body> moving = new List<Body>();
+        readonly List<Fixture> found = new List<Fixture>();
+        readonly List<Contact> begun = new List<Contact>(), ended = new List<Contact>(), active = new List<Contact>();
+        static readonly Comparison<Entry> ByBottom = (a, b) => a.Min.Y.CompareTo(b.Min.Y);
+        Body[] snapshot = new Body[0];
+        int snapshotCount, stamp;
+        float tallest;
+
+        public World(Vector2 gravity)
+        {
+            this.gravity = gravity;
+            ContactManager = new ContactManager();
+        }
+
+        public ContactManager ContactManager { get; private set; }
+
+        internal void AddBody(Body b) { bodies.Add(b); }
+
+        /// <summary>Takes the body out; its live contacts raise OnSeparation.</summary>
+        public void RemoveBody(Body body)
+        {
+            if (body == null || body.world != this) return;
+            bodies.Remove(body);
+            body.world = null;
+            List<Contact> gone = null;
+            foreach (Contact c in contacts.Values)
+                if (c.A.Body == body || c.B.Body == body) (gone ?? (gone = new List<Contact>())).Add(c);
+            if (gone == null) return;
+            foreach (Contact c in gone) contacts.Remove(c.Key);
+            foreach (Contact c in gone) Separate(c);
+        }
+
+        public void Step(float dt)
+        {
+            if (!(dt > 0)) return;
+            snapshotCount = bodies.Count;
+            if (snapshot.Length < snapshotCount) snapshot = new Body[snapshotCount * 2];
+            bodies.CopyTo(snapshot);
+            for (int i = 0; i < snapshotCount; i++)
+            {
+                Body b = snapshot[i];
+                b.stepForce = b.force; b.stepTorque = b.torque;
+                b.force = Vector2.Zero; b.torque = 0;
+                if (b.BodyType == BodyType.Kinematic && b.Enabled) { b.pos += b.vel * dt; b.angle += b.angVel * dt; }
+            }
+            BuildStatics();
+            Broadphase();
+
+            float left = dt, g = gravity.Length();
+            for (int n = 0; left > 1e-7f && n < MaxSubSteps; n++)
+            {
+                CollectMoving();
+                float speed = 0;
+                foreach (Body b in moving) speed = Math.Max(speed, b.vel.Length() + (b.IgnoreGravity ? 0 : g * BaseStep));
+                float hMax = speed * BaseStep > MaxMove ? MaxMove / speed : BaseStep;
+                float h = n == MaxSubSteps - 1 ? left : left / Math.Max(1f, (float)Math.Ceiling(left / hMax - 1e-4f));
+                SubStep(Math.Min(h, left));
+                left -= h;
+            }
+
+            active.Clear();
+            foreach (Contact c in contacts.Values) if (c.Stamp == stamp && c.Enabled) active.Add(c);
+            foreach (Contact c in active)
+            {
+                c.A.RaiseAfter(c.B, c, c.Normal);
+                c.B.RaiseAfter(c.A, c, -c.Normal);
+            }
+        }
+
+        bool Live(Body b) { return b.world == this && b.Enabled; }
+
+        void CollectMoving()
+        {
+            moving.Clear();
+            for (int i = 0; i < snapshotCount; i++)
+                if (Live(snapshot[i]) && snapshot[i].BodyType == BodyType.Dynamic) moving.Add(snapshot[i]);
+        }
+
+        void BuildStatics()
+        {
+            statics.Clear(); bigStatics.Clear(); tallest = 0;
+            for (int i = 0; i < snapshotCount; i++)
+            {
+                Body b = snapshot[i];
+                if (!b.Enabled || b.BodyType == BodyType.Dynamic) continue;
+                foreach (Fixture f in b.fixtures)
+                {
+                    Entry e = new Entry { F = f };
+                    f.GetBounds(out e.Min, out e.Max);
+                    float height = e.Max.Y - e.Min.Y;
+                    if (height > BigHeight) bigStatics.Add(e);
+                    else { statics.Add(e); tallest = Math.Max(tallest, height); }
+                }
+            }
+            statics.Sort(ByBottom);
+        }
+
+        static bool Overlap(Vector2 minA, Vector2 maxA, Vector2 minB, Vector2 maxB)
+        {
+            return minA.X <= maxB.X && minB.X <= maxA.X && minA.Y <= maxB.Y && minB.Y <= maxA.Y;
+        }
+
+        /// <summary>Fixtures of live non-dynamic bodies whose boxes overlap min..max, into found.</summary>
+        void QueryStatics(Vector2 min, Vector2 max)
+        {
+            found.Clear();
+            foreach (Entry e in bigStatics) if (Overlap(min, max, e.Min, e.Max)) found.Add(e.F);
+            float lowest = min.Y - tallest;
+            int lo = 0, hi = statics.Count;
+            while (lo < hi) { int mid = (lo + hi) >> 1; if (statics[mid].Min.Y < lowest) lo = mid + 1; else hi = mid; }
+            for (int i = lo; i < statics.Count && statics[i].Min.Y <= max.Y; i++)
+                if (Overlap(min, max, statics[i].Min, statics[i].Max)) found.Add(statics[i].F);
+            for (int i = found.Count - 1; i >= 0; i--)
+                if (!Live(found[i].Body) || found[i].Body.BodyType == BodyType.Dynamic) found.RemoveAt(i);
+        }
+
+        void Broadphase()
+        {
+            BroadphaseDelegate handler = ContactManager.OnBroadphaseCollision;
+            if (handler == null) return;
+            CollectMoving();
+            for (int i = 0; i < moving.Count; i++)
+                foreach (Fixture fa in moving[i].fixtures)
+                {
+                    Vector2 min, max, min2, max2;
+                    fa.GetBounds(out min, out max);
+                    QueryStatics(min, max);
+                    for (int k = 0; k < found.Count; k++)
+                    {
+                        FixtureProxy pa = new FixtureProxy { Fixture = fa }, pb = new FixtureProxy { Fixture = found[k] };
+                        handler(ref pa, ref pb);
+                    }
+                    for (int j = i + 1; j < moving.Count; j++)
+                        foreach (Fixture fb in moving[j].fixtures)
+                        {
+                            fb.GetBounds(out min2, out max2);
+                            if (!Overlap(min, max, min2, max2)) continue;
+                            FixtureProxy pa = new FixtureProxy { Fixture = fa }, pb = new FixtureProxy { Fixture = fb };
+                            handler(ref pa, ref pb);
+                        }
+                }
+        }
+
+        void SubStep(float h)
+        {
+            stamp++;
+            foreach (Body b in moving)
+            {
+                if (!b.IgnoreGravity) b.vel += gravity * h;
+                b.vel += b.stepForce * (b.invMass * h);
+                b.angVel += b.stepTorque * b.invI * h;
+            }
+
+            // Find the touching pairs.
+            begun.Clear();
+            Vector2 pad = new Vector2(Margin);
+            for (int i = 0; i < moving.Count; i++)
+                foreach (Fixture fa in moving[i].fixtures)
+                {
+                    Vector2 min, max, min2, max2;
+                    fa.GetBounds(out min, out max);
+                    min -= pad; max += pad;
+                    QueryStatics(min, max);
+                    foreach (Fixture fb in found) Touch(fa, fb);
+                    for (int j = i + 1; j < moving.Count; j++)
+                        foreach (Fixture fb in moving[j].fixtures)
+                        {
+                            fb.GetBounds(out min2, out max2);
+                            if (Overlap(min, max, min2, max2)) Touch(fa, fb);
+                        }
+                }
+
+            // Events: first the pairs that stopped touching, then the new ones.
+            ended.Clear();
+            foreach (Contact c in contacts.Values) if (c.Stamp != stamp) ended.Add(c);
+            foreach (Contact c in ended) contacts.Remove(c.Key);
+            foreach (Contact c in ended) Separate(c);
+            foreach (Contact c in begun)
+            {
+                bool a = c.A.RaiseCollision(c.B, c, c.Normal);
+                bool b = c.B.RaiseCollision(c.A, c, -c.Normal);
+                c.Enabled = a && b;
+            }
+
+            active.Clear();
+            foreach (Contact c in contacts.Values)
+                if (c.Stamp == stamp && c.Enabled && !c.A.IsSensor && !c.B.IsSensor && c.Prepare()) active.Add(c);
+            for (int k = 0; k < VelocityIterations; k++)
+                foreach (Contact c in active) c.SolveVelocity();
+
+            foreach (Body b in moving)
+            {
+                b.pos += b.vel * h;
+                b.angle += b.angVel * h;
+            }
+
+            // Push overlapping bodies apart (positions only, so no energy is added).
+            for (int k = 0; k < PositionIterations; k++)
+                foreach (Contact c in active)
+                {
+                    Vector2 n, point;
+                    float depth;
+                    Measure(c.A, c.B, out n, out depth, out point);
+                    Body a = c.A.Body, b = c.B.Body;
+                    float im = a.invMass + b.invMass, push = Math.Min(0.4f * (depth - Slop), 2f);
+                    if (push <= 0 || im <= 0) continue;
+                    Vector2 p = n * (push / im);
+                    a.pos += p * a.invMass;
+                    b.pos -= p * b.invMass;
+                }
+        }
+
+        /// <summary>A is a circle; the normal points from B toward A.</summary>
+        static bool Measure(Fixture a, Fixture b, out Vector2 n, out float depth, out Vector2 point)
+        {
+            float r = ((CircleShape)a.shape).Radius, margin = a.IsSensor || b.IsSensor ? 0 : Margin;
+            CircleShape cb = b.shape as CircleShape;
+            if (cb != null) return Collide.Circles(a.Body.pos, r, b.Body.pos, cb.Radius, margin, out n, out depth, out point);
+            PolygonShape pb = (PolygonShape)b.shape;
+            return Collide.CircleBox(a.Body.pos, r, b.Body.pos, b.Body.angle, pb.Half, margin, out n, out depth, out point);
+        }
+
+        void Touch(Fixture a, Fixture b)
+        {
+            if (a.Body == b.Body || !a.Accepts(b)) return;
+            if (!(a.shape is CircleShape)) { Fixture t = a; a = b; b = t; }
+            if (!(a.shape is CircleShape)) return;   // rectangle against rectangle is not simulated
+            long key = a.id < b.id ? ((long)a.id << 32) | (uint)b.id : ((long)b.id << 32) | (uint)a.id;
+            Contact c;
+            if (contacts.TryGetValue(key, out c) && c.A != a) { Fixture t = a; a = b; b = t; }
+            Vector2 n, point;
+            float depth;
+            if (!Measure(a, b, out n, out depth, out point)) return;
+            if (c == null)
+            {
+                c = new Contact(a, b, key);
+                contacts.Add(key, c);
+                begun.Add(c);
+            }
+            c.Stamp = stamp;
+            c.Normal = n;
+            c.Depth = depth;
+            c.Point = point;
+        }
+
+        static void Separate(Contact c)
+        {
+            c.A.RaiseSeparation(c.B);
+            c.B.RaiseSeparation(c.A);
+        }
+    }
+}

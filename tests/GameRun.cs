@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input;
+using AvatarRagdollsEngine;
+using GameStateManagement;
+using VirtualControllers;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs the whole game as Program does, with a script stepped by a component on the game
+    /// thread: each condition the script yields is asked once a frame until it holds.
+    /// </summary>
+    class GameRun : GameComponent
+    {
+        const int TimeoutFrames = 1800;
+
+        public readonly GameStateManagementGame TheGame;
+        public readonly ScreenManager Screens;
+        public readonly VirtualGamePads Pads;
+        public readonly List<string> Sounds = new List<string>();
+        public static readonly string SaveRoot = Path.Combine(Path.GetTempPath(), "avatarragdolls-tests");
+
+        IEnumerator<Func<bool>> script;
+        int waited;
+        bool started, finished;
+
+        GameRun(GameStateManagementGame game) : base(game)
+        {
+            TheGame = game;
+            Screens = game.Components.OfType<ScreenManager>().Single();
+            Pads = game.Components.OfType<VirtualGamePads>().Single();
+            UpdateOrder = 1000;
+        }
+
+        /// <summary>
+        /// Starts a game with the given number of pads and runs the script; true when the script
+        /// ran to its end, false when the game ended first.
+        /// </summary>
+        public static bool Play(int pads, Func<GameRun, IEnumerable<Func<bool>>> script, bool trial = true)
+        {
+            Environment.SetEnvironmentVariable("GAMEPADS", pads.ToString());
+            Environment.SetEnvironmentVariable("EASYSTORAGE_ROOT", SaveRoot);
+            Guide.SimulateTrialMode = trial;
+            foreach (FieldInfo field in typeof(localPlayers).GetFields())
+                Array.Clear((Array)field.GetValue(null));
+
+            using (GameStateManagementGame game = new GameStateManagementGame())
+            {
+                GameRun run = new GameRun(game);
+                run.script = script(run).GetEnumerator();
+                game.Components.Add(run);
+                game.Run();
+                return run.finished;
+            }
+        }
+
+        public override void Update(GameTime gameTime)
+        {
+            if (!started)
+            {
+                // Sounds are played through the content manager: record each name asked for.
+                AudioManager.Initialize(new Recorder(TheGame.Services, Sounds));
+                started = true;
+            }
+            if (script.Current != null && !script.Current())
+            {
+                Assert.True(++waited < TimeoutFrames, "timed out waiting");
+                return;
+            }
+            waited = 0;
+            if (!script.MoveNext())
+            {
+                finished = true;
+                TheGame.Exit();
+            }
+        }
+
+        class Recorder : ContentManager
+        {
+            List<string> names;
+
+            public Recorder(IServiceProvider services, List<string> names) : base(services, "Content")
+            {
+                this.names = names;
+            }
+
+            public override T Load<T>(string assetName)
+            {
+                names.Add(assetName);
+                return base.Load<T>(assetName);
+            }
+        }
+
+        public GameScreen Top
+        {
+            get { return Screens.GetScreens().LastOrDefault(); }
+        }
+
+        public T Screen<T>() where T : GameScreen
+        {
+            return Screens.GetScreens().OfType<T>().LastOrDefault();
+        }
+
+        /// <summary>
+        /// Waits until a screen of the type is on top and fully on.
+        /// </summary>
+        public Func<bool> Shown<T>() where T : GameScreen
+        {
+            return () => Top is T && Top.ScreenState == ScreenState.Active;
+        }
+
+        public Func<bool> Frames(int count)
+        {
+            return () => --count <= 0;
+        }
+
+        /// <summary>
+        /// Runs the steps one after the other, each until it holds.
+        /// </summary>
+        public static Func<bool> Steps(params Func<bool>[] steps)
+        {
+            int step = 0;
+            return () =>
+            {
+                while (step < steps.Length && steps[step]())
+                    step++;
+                return step == steps.Length;
+            };
+        }
+
+        public static Func<bool> Do(Action action)
+        {
+            return () => { action(); return true; };
+        }
+
+        /// <summary>
+        /// Presses buttons of a pad, waits until the game has read them, and lets go.
+        /// </summary>
+        public Func<bool> Press(PlayerIndex pad, Buttons buttons)
+        {
+            return Steps(Do(() => Pads.Hold(pad, buttons, true)),
+                         () => GamePad.GetState(pad).IsButtonDown(buttons),
+                         Frames(2),
+                         Do(() => Pads.Hold(pad, buttons, false)),
+                         () => GamePad.GetState(pad).IsButtonUp(buttons),
+                         Frames(2));
+        }
+
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        public static void SetField(object owner, string name, object value)
+        {
+            owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(owner, value);
+        }
+    }
+}
