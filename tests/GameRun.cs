@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using AvatarRagdollsEngine;
+using FarseerPhysics.Dynamics;
 using GameStateManagement;
 using VirtualControllers;
 using Xunit;
@@ -31,8 +32,17 @@ namespace Tests
         public static readonly string SaveRoot = Path.Combine(Path.GetTempPath(), "avatarragdolls-tests");
 
         IEnumerator<Func<bool>> script;
+        Func<bool> condition;
         int waited;
         bool started, finished;
+
+        // MonoGame keeps the GL entry points of the first game; holding the GL libraries keeps them
+        // valid for the games after it in this process.
+        static GameRun()
+        {
+            foreach (string library in new[] { "libGLdispatch.so.0", "libGL.so.1", "libEGL.so.1" })
+                System.Runtime.InteropServices.NativeLibrary.Load(library);
+        }
 
         GameRun(GameStateManagementGame game) : base(game)
         {
@@ -72,15 +82,18 @@ namespace Tests
                 AudioManager.Initialize(new Recorder(TheGame.Services, Sounds));
                 started = true;
             }
-            if (script.Current != null && !script.Current())
+            if (condition != null && !condition())
             {
                 Assert.True(++waited < TimeoutFrames, "timed out waiting");
                 return;
             }
             waited = 0;
-            if (!script.MoveNext())
+            if (script.MoveNext())
+                condition = script.Current;
+            else
             {
                 finished = true;
+                Microsoft.Xna.Framework.Media.MediaPlayer.Stop();
                 TheGame.Exit();
             }
         }
@@ -154,6 +167,36 @@ namespace Tests
                          Do(() => Pads.Hold(pad, buttons, false)),
                          () => GamePad.GetState(pad).IsButtonUp(buttons),
                          Frames(2));
+        }
+
+        /// <summary>
+        /// From the main menu, the first pad opens the lobby, the next ones join, and the first
+        /// starts the round.
+        /// </summary>
+        public Func<bool> StartRound(int players)
+        {
+            List<Func<bool>> steps = new List<Func<bool>>
+            {
+                Shown<MainMenuScreen>(),
+                Press(PlayerIndex.One, Buttons.A),
+                Shown<LobbyScreen>(),
+                () => localPlayers._AvatarBoneTransforms[Pads.Count - 1] != null,
+            };
+            for (int i = 1; i < players; i++)
+                steps.Add(Press((PlayerIndex)i, Buttons.A));
+            steps.Add(Press(PlayerIndex.One, Buttons.Start));
+            steps.Add(Shown<GameplayScreen>());
+            return Steps(steps.ToArray());
+        }
+
+        public GameplayScreen Round
+        {
+            get { return Screen<GameplayScreen>(); }
+        }
+
+        public Body Ball(int player)
+        {
+            return Field<Fixture[]>(Round, "bouncingball")[player].Body;
         }
 
         public static T Field<T>(object owner, string name)

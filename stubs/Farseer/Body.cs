@@ -5,7 +5,7 @@ using FarseerPhysics.Common;
 
 namespace FarseerPhysics.Dynamics
 {
-    public enum BodyType { Static, Kinematic, Dynamic }
+    public enum BodyType { Static, Dynamic }
 
     public class Body
     {
@@ -13,8 +13,7 @@ namespace FarseerPhysics.Dynamics
         internal readonly List<Fixture> fixtures = new List<Fixture>(1);
         BodyType type = BodyType.Static;
         internal Vector2 pos, vel, force, stepForce;
-        internal float angle, angVel, torque, stepTorque;
-        internal float mass, invMass, inertia, invI;
+        internal float angle, angVel, torque, stepTorque, mass, invMass, inertia, invI;
 
         internal Body(World world)
         {
@@ -25,54 +24,37 @@ namespace FarseerPhysics.Dynamics
         public object UserData { get; set; }
         public bool Enabled { get; set; } = true;
         public bool IgnoreGravity { get; set; }
-        public bool SleepingAllowed { get; set; } = true;
+        public bool SleepingAllowed { get; set; } = true;   // kept only: nothing sleeps
 
         /// <summary>Setting it moves the body at once, static ones too.</summary>
-        public Vector2 Position { get { return pos; } set { pos = value; } }
-        public float Rotation { get { return angle; } }
-        public float Mass { get { return mass; } }
-
-        public Vector2 LinearVelocity
-        {
-            get { return vel; }
-            set { if (type != BodyType.Static) vel = value; }
-        }
-
-        public float AngularVelocity
-        {
-            get { return angVel; }
-            set { if (type != BodyType.Static) angVel = value; }
-        }
+        public Vector2 Position { get => pos; set => pos = value; }
+        public float Rotation => angle;
+        public float Mass => mass;
+        public Vector2 LinearVelocity { get => vel; set { if (type == BodyType.Dynamic) vel = value; } }
+        public float AngularVelocity { get => angVel; set { if (type == BodyType.Dynamic) angVel = value; } }
 
         public float Inertia
         {
-            get { return inertia; }
+            get => inertia;
             set { if (type == BodyType.Dynamic && value > 0) { inertia = value; invI = 1 / value; } }
         }
 
+        /// <summary>Turning static stops the body; turning dynamic gives it mass from its fixtures.</summary>
         public BodyType BodyType
         {
-            get { return type; }
+            get => type;
             set { if (type != value) { type = value; UpdateMass(); } }
         }
 
         public bool IsStatic
         {
-            get { return type == BodyType.Static; }
-            set { BodyType = value ? BodyType.Static : BodyType.Dynamic; }
+            get => type == BodyType.Static;
+            set => BodyType = value ? BodyType.Static : BodyType.Dynamic;
         }
 
-        public void SetTransform(Vector2 position, float angle)
-        {
-            pos = position;
-            this.angle = angle;
-        }
+        public void SetTransform(Vector2 position, float angle) { pos = position; this.angle = angle; }
 
-        public void GetTransform(out Transform t)
-        {
-            t.Position = pos;
-            t.Angle = angle;
-        }
+        public void GetTransform(out Transform t) { t.Position = pos; t.Angle = angle; }
 
         /// <summary>Changes the velocity at once by impulse / mass.</summary>
         public void ApplyLinearImpulse(Vector2 impulse) { vel += impulse * invMass; }
@@ -83,13 +65,9 @@ namespace FarseerPhysics.Dynamics
 
         internal void UpdateMass()
         {
-            mass = invMass = inertia = invI = 0;
-            if (type != BodyType.Dynamic)
-            {
-                if (type == BodyType.Static) { vel = Vector2.Zero; angVel = 0; }
-                force = Vector2.Zero; torque = 0;
-                return;
-            }
+            mass = invMass = inertia = invI = angVel = torque = 0;
+            vel = force = Vector2.Zero;
+            if (type == BodyType.Static) return;
             foreach (Fixture f in fixtures)
             {
                 float m = f.density * f.shape.Area;

@@ -36,7 +36,7 @@ namespace FarseerPhysics.Dynamics.Contacts
         }
 
         /// <summary>Sets up the impulse solve; false when neither body can move.</summary>
-        internal bool Prepare()
+        internal bool Prepare(float h)
         {
             Body a = A.Body, b = B.Body;
             rA = Point - a.pos;
@@ -51,7 +51,8 @@ namespace FarseerPhysics.Dynamics.Contacts
             pn = pt = 0;
             friction = (float)Math.Sqrt(A.Friction * B.Friction);
             float vn = Vector2.Dot(RelativeVelocity(), Normal);
-            bias = vn < -1f ? -Math.Max(A.Restitution, B.Restitution) * vn : 0;
+            // Bounce when hitting hard; otherwise let a small gap close, so a resting body lies in touch.
+            bias = vn < -1f ? -Math.Max(A.Restitution, B.Restitution) * vn : Math.Min(Depth, 0) / h;
             return true;
         }
 

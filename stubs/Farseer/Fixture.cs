@@ -47,21 +47,13 @@ namespace FarseerPhysics.Dynamics
         public event AfterCollisionEventHandler AfterCollision;
         public event OnSeparationEventHandler OnSeparation;
 
-        public bool TestPoint(ref Vector2 worldPoint)
-        {
-            return shape.Contains(Body.pos, Body.angle, worldPoint);
-        }
+        public bool TestPoint(ref Vector2 worldPoint) => shape.Contains(Body.pos, Body.angle, worldPoint);
 
-        internal void GetBounds(out Vector2 min, out Vector2 max)
-        {
-            shape.Bounds(Body.pos, Body.angle, out min, out max);
-        }
+        internal void GetBounds(out Vector2 min, out Vector2 max) => shape.Bounds(Body.pos, Body.angle, out min, out max);
 
-        internal bool Accepts(Fixture other)
-        {
-            return (CollisionFilter.CollisionCategories & other.CollisionFilter.CollidesWith) != 0 &&
-                   (other.CollisionFilter.CollisionCategories & CollisionFilter.CollidesWith) != 0;
-        }
+        internal bool Accepts(Fixture other) =>
+            (CollisionFilter.CollisionCategories & other.CollisionFilter.CollidesWith) != 0 &&
+            (other.CollisionFilter.CollisionCategories & CollisionFilter.CollidesWith) != 0;
 
         // The contact's normal is turned toward this fixture before its handlers run.
         internal bool RaiseCollision(Fixture other, Contact c, Vector2 normal)
@@ -80,10 +72,6 @@ namespace FarseerPhysics.Dynamics
             h(this, other, c);
         }
 
-        internal void RaiseSeparation(Fixture other)
-        {
-            OnSeparationEventHandler h = OnSeparation;
-            if (h != null) h(this, other);
-        }
+        internal void RaiseSeparation(Fixture other) => OnSeparation?.Invoke(this, other);
     }
 }

@@ -17,17 +17,15 @@ namespace FarseerPhysics.Collision.Shapes
     {
         internal readonly float Radius;
         internal CircleShape(float radius) { Radius = radius; }
-        internal override float Area { get { return MathHelper.Pi * Radius * Radius; } }
-        internal override float InertiaPerMass { get { return Radius * Radius / 2; } }
+        internal override float Area => MathHelper.Pi * Radius * Radius;
+        internal override float InertiaPerMass => Radius * Radius / 2;
         internal override void Bounds(Vector2 p, float angle, out Vector2 min, out Vector2 max)
         {
             min = new Vector2(p.X - Radius, p.Y - Radius);
             max = new Vector2(p.X + Radius, p.Y + Radius);
         }
-        internal override bool Contains(Vector2 p, float angle, Vector2 point)
-        {
-            return Vector2.DistanceSquared(p, point) <= Radius * Radius;
-        }
+        internal override bool Contains(Vector2 p, float angle, Vector2 point) =>
+            Vector2.DistanceSquared(p, point) <= Radius * Radius;
     }
 
     /// <summary>A rectangle centred on its body: the only polygon the game makes.</summary>
@@ -35,8 +33,8 @@ namespace FarseerPhysics.Collision.Shapes
     {
         internal readonly Vector2 Half;
         internal PolygonShape(float halfWidth, float halfHeight) { Half = new Vector2(halfWidth, halfHeight); }
-        internal override float Area { get { return 4 * Half.X * Half.Y; } }
-        internal override float InertiaPerMass { get { return (Half.X * Half.X + Half.Y * Half.Y) / 3; } }
+        internal override float Area => 4 * Half.X * Half.Y;
+        internal override float InertiaPerMass => (Half.X * Half.X + Half.Y * Half.Y) / 3;
         internal override void Bounds(Vector2 p, float angle, out Vector2 min, out Vector2 max)
         {
             float c = Math.Abs((float)Math.Cos(angle)), s = Math.Abs((float)Math.Sin(angle));

@@ -1,5 +1,5 @@
 // Stand-in for Farseer Physics: a small 2D physics of its own, written from what GameplayScreen calls.
-// Sequential impulses on circle contacts, sub-stepped so that nothing moves far in one go.
+// Sequential impulses on circle contacts, in sub-steps short enough that nothing tunnels.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -28,35 +28,30 @@ namespace FarseerPhysics.Dynamics
     public class World
     {
         const float Margin = 0.03f;     // a gap this small still counts as touching
-        const float Slop = 0.01f;       // overlap left alone by the position correction
-        const float MaxMove = 0.75f;    // farthest a body may travel in one sub-step
+        const float Slop = 0.01f;       // overlap the position correction leaves alone
+        const float MaxMove = 0.5f;     // farthest a body may travel in one sub-step
         const float BaseStep = 1 / 120f;
         const int VelocityIterations = 8, PositionIterations = 3, MaxSubSteps = 128;
-        const float BigHeight = 100;    // taller static fixtures (the walls) are always tested
 
         struct Entry { public Fixture F; public Vector2 Min, Max; }
+        struct Pair { public Fixture A, B; }
 
         readonly Vector2 gravity;
-        readonly List<Body> bodies = new List<Body>();
+        readonly List<Body> bodies = new List<Body>(), moving = new List<Body>();
         readonly Dictionary<long, Contact> contacts = new Dictionary<long, Contact>();
-        readonly List<Entry> statics = new List<Entry>(), bigStatics = new List<Entry>();
-        readonly List<Body> moving = new List<Body>();
-        readonly List<Fixture> found = new List<Fixture>();
+        readonly List<Entry> statics = new List<Entry>(), tall = new List<Entry>();
+        readonly List<Pair> pairs = new List<Pair>();
         readonly List<Contact> begun = new List<Contact>(), ended = new List<Contact>(), active = new List<Contact>();
         static readonly Comparison<Entry> ByBottom = (a, b) => a.Min.Y.CompareTo(b.Min.Y);
         Body[] snapshot = new Body[0];
-        int snapshotCount, stamp;
+        int count, stamp;
         float tallest;
 
-        public World(Vector2 gravity)
-        {
-            this.gravity = gravity;
-            ContactManager = new ContactManager();
-        }
+        public World(Vector2 gravity) { this.gravity = gravity; }
 
-        public ContactManager ContactManager { get; private set; }
+        public ContactManager ContactManager { get; } = new ContactManager();
 
-        internal void AddBody(Body b) { bodies.Add(b); }
+        internal void AddBody(Body b) => bodies.Add(b);
 
         /// <summary>Takes the body out; its live contacts raise OnSeparation.</summary>
         public void RemoveBody(Body body)
@@ -64,10 +59,8 @@ namespace FarseerPhysics.Dynamics
             if (body == null || body.world != this) return;
             bodies.Remove(body);
             body.world = null;
-            List<Contact> gone = null;
-            foreach (Contact c in contacts.Values)
-                if (c.A.Body == body || c.B.Body == body) (gone ?? (gone = new List<Contact>())).Add(c);
-            if (gone == null) return;
+            List<Contact> gone = new List<Contact>();
+            foreach (Contact c in contacts.Values) if (c.A.Body == body || c.B.Body == body) gone.Add(c);
             foreach (Contact c in gone) contacts.Remove(c.Key);
             foreach (Contact c in gone) Separate(c);
         }
@@ -75,23 +68,32 @@ namespace FarseerPhysics.Dynamics
         public void Step(float dt)
         {
             if (!(dt > 0)) return;
-            snapshotCount = bodies.Count;
-            if (snapshot.Length < snapshotCount) snapshot = new Body[snapshotCount * 2];
+            count = bodies.Count;
+            if (snapshot.Length < count) snapshot = new Body[count * 2];
             bodies.CopyTo(snapshot);
-            for (int i = 0; i < snapshotCount; i++)
+            for (int i = 0; i < count; i++)
             {
                 Body b = snapshot[i];
                 b.stepForce = b.force; b.stepTorque = b.torque;
                 b.force = Vector2.Zero; b.torque = 0;
-                if (b.BodyType == BodyType.Kinematic && b.Enabled) { b.pos += b.vel * dt; b.angle += b.angVel * dt; }
             }
             BuildStatics();
-            Broadphase();
+
+            BroadphaseDelegate handler = ContactManager.OnBroadphaseCollision;
+            if (handler != null)
+            {
+                FindPairs(0);
+                foreach (Pair p in pairs)
+                {
+                    FixtureProxy a = new FixtureProxy { Fixture = p.A }, b = new FixtureProxy { Fixture = p.B };
+                    handler(ref a, ref b);
+                }
+            }
 
             float left = dt, g = gravity.Length();
             for (int n = 0; left > 1e-7f && n < MaxSubSteps; n++)
             {
-                CollectMoving();
+                Collect();
                 float speed = 0;
                 foreach (Body b in moving) speed = Math.Max(speed, b.vel.Length() + (b.IgnoreGravity ? 0 : g * BaseStep));
                 float hMax = speed * BaseStep > MaxMove ? MaxMove / speed : BaseStep;
@@ -102,83 +104,65 @@ namespace FarseerPhysics.Dynamics
 
             active.Clear();
             foreach (Contact c in contacts.Values) if (c.Stamp == stamp && c.Enabled) active.Add(c);
-            foreach (Contact c in active)
-            {
-                c.A.RaiseAfter(c.B, c, c.Normal);
-                c.B.RaiseAfter(c.A, c, -c.Normal);
-            }
+            foreach (Contact c in active) { c.A.RaiseAfter(c.B, c, c.Normal); c.B.RaiseAfter(c.A, c, -c.Normal); }
         }
 
-        bool Live(Body b) { return b.world == this && b.Enabled; }
+        bool Live(Body b) => b.world == this && b.Enabled;
 
-        void CollectMoving()
+        void Collect()
         {
             moving.Clear();
-            for (int i = 0; i < snapshotCount; i++)
+            for (int i = 0; i < count; i++)
                 if (Live(snapshot[i]) && snapshot[i].BodyType == BodyType.Dynamic) moving.Add(snapshot[i]);
         }
 
+        // Static fixtures sorted by their bottom edge; very tall ones (the walls) kept apart.
         void BuildStatics()
         {
-            statics.Clear(); bigStatics.Clear(); tallest = 0;
-            for (int i = 0; i < snapshotCount; i++)
-            {
-                Body b = snapshot[i];
-                if (!b.Enabled || b.BodyType == BodyType.Dynamic) continue;
-                foreach (Fixture f in b.fixtures)
-                {
-                    Entry e = new Entry { F = f };
-                    f.GetBounds(out e.Min, out e.Max);
-                    float height = e.Max.Y - e.Min.Y;
-                    if (height > BigHeight) bigStatics.Add(e);
-                    else { statics.Add(e); tallest = Math.Max(tallest, height); }
-                }
-            }
+            statics.Clear(); tall.Clear(); tallest = 0;
+            for (int i = 0; i < count; i++)
+                if (snapshot[i].Enabled && snapshot[i].BodyType == BodyType.Static)
+                    foreach (Fixture f in snapshot[i].fixtures)
+                    {
+                        Entry e = new Entry { F = f };
+                        f.GetBounds(out e.Min, out e.Max);
+                        float height = e.Max.Y - e.Min.Y;
+                        if (height > 100) tall.Add(e);
+                        else { statics.Add(e); tallest = Math.Max(tallest, height); }
+                    }
             statics.Sort(ByBottom);
         }
 
-        static bool Overlap(Vector2 minA, Vector2 maxA, Vector2 minB, Vector2 maxB)
+        static bool Overlap(Vector2 minA, Vector2 maxA, Vector2 minB, Vector2 maxB) =>
+            minA.X <= maxB.X && minB.X <= maxA.X && minA.Y <= maxB.Y && minB.Y <= maxA.Y;
+
+        void AddStatic(Fixture fa, Entry e, Vector2 min, Vector2 max)
         {
-            return minA.X <= maxB.X && minB.X <= maxA.X && minA.Y <= maxB.Y && minB.Y <= maxA.Y;
+            if (Overlap(min, max, e.Min, e.Max) && Live(e.F.Body) && e.F.Body.BodyType == BodyType.Static)
+                pairs.Add(new Pair { A = fa, B = e.F });
         }
 
-        /// <summary>Fixtures of live non-dynamic bodies whose boxes overlap min..max, into found.</summary>
-        void QueryStatics(Vector2 min, Vector2 max)
+        /// <summary>Pairs whose boxes, grown by pad, overlap; the first fixture is on a dynamic body.</summary>
+        void FindPairs(float pad)
         {
-            found.Clear();
-            foreach (Entry e in bigStatics) if (Overlap(min, max, e.Min, e.Max)) found.Add(e.F);
-            float lowest = min.Y - tallest;
-            int lo = 0, hi = statics.Count;
-            while (lo < hi) { int mid = (lo + hi) >> 1; if (statics[mid].Min.Y < lowest) lo = mid + 1; else hi = mid; }
-            for (int i = lo; i < statics.Count && statics[i].Min.Y <= max.Y; i++)
-                if (Overlap(min, max, statics[i].Min, statics[i].Max)) found.Add(statics[i].F);
-            for (int i = found.Count - 1; i >= 0; i--)
-                if (!Live(found[i].Body) || found[i].Body.BodyType == BodyType.Dynamic) found.RemoveAt(i);
-        }
-
-        void Broadphase()
-        {
-            BroadphaseDelegate handler = ContactManager.OnBroadphaseCollision;
-            if (handler == null) return;
-            CollectMoving();
+            pairs.Clear();
+            Collect();
+            Vector2 p = new Vector2(pad), min, max, min2, max2;
             for (int i = 0; i < moving.Count; i++)
                 foreach (Fixture fa in moving[i].fixtures)
                 {
-                    Vector2 min, max, min2, max2;
                     fa.GetBounds(out min, out max);
-                    QueryStatics(min, max);
-                    for (int k = 0; k < found.Count; k++)
-                    {
-                        FixtureProxy pa = new FixtureProxy { Fixture = fa }, pb = new FixtureProxy { Fixture = found[k] };
-                        handler(ref pa, ref pb);
-                    }
+                    min -= p; max += p;
+                    foreach (Entry e in tall) AddStatic(fa, e, min, max);
+                    int lo = 0, hi = statics.Count;
+                    float lowest = min.Y - tallest;
+                    while (lo < hi) { int mid = (lo + hi) >> 1; if (statics[mid].Min.Y < lowest) lo = mid + 1; else hi = mid; }
+                    for (; lo < statics.Count && statics[lo].Min.Y <= max.Y; lo++) AddStatic(fa, statics[lo], min, max);
                     for (int j = i + 1; j < moving.Count; j++)
                         foreach (Fixture fb in moving[j].fixtures)
                         {
                             fb.GetBounds(out min2, out max2);
-                            if (!Overlap(min, max, min2, max2)) continue;
-                            FixtureProxy pa = new FixtureProxy { Fixture = fa }, pb = new FixtureProxy { Fixture = fb };
-                            handler(ref pa, ref pb);
+                            if (Overlap(min - p, max + p, min2, max2)) pairs.Add(new Pair { A = fa, B = fb });
                         }
                 }
         }
@@ -193,24 +177,9 @@ namespace FarseerPhysics.Dynamics
                 b.angVel += b.stepTorque * b.invI * h;
             }
 
-            // Find the touching pairs.
             begun.Clear();
-            Vector2 pad = new Vector2(Margin);
-            for (int i = 0; i < moving.Count; i++)
-                foreach (Fixture fa in moving[i].fixtures)
-                {
-                    Vector2 min, max, min2, max2;
-                    fa.GetBounds(out min, out max);
-                    min -= pad; max += pad;
-                    QueryStatics(min, max);
-                    foreach (Fixture fb in found) Touch(fa, fb);
-                    for (int j = i + 1; j < moving.Count; j++)
-                        foreach (Fixture fb in moving[j].fixtures)
-                        {
-                            fb.GetBounds(out min2, out max2);
-                            if (Overlap(min, max, min2, max2)) Touch(fa, fb);
-                        }
-                }
+            FindPairs(Margin);
+            foreach (Pair p in pairs) Touch(p.A, p.B);
 
             // Events: first the pairs that stopped touching, then the new ones.
             ended.Clear();
@@ -226,29 +195,24 @@ namespace FarseerPhysics.Dynamics
 
             active.Clear();
             foreach (Contact c in contacts.Values)
-                if (c.Stamp == stamp && c.Enabled && !c.A.IsSensor && !c.B.IsSensor && c.Prepare()) active.Add(c);
+                if (c.Stamp == stamp && c.Enabled && !c.A.IsSensor && !c.B.IsSensor && c.Prepare(h)) active.Add(c);
             for (int k = 0; k < VelocityIterations; k++)
                 foreach (Contact c in active) c.SolveVelocity();
 
-            foreach (Body b in moving)
-            {
-                b.pos += b.vel * h;
-                b.angle += b.angVel * h;
-            }
+            foreach (Body b in moving) { b.pos += b.vel * h; b.angle += b.angVel * h; }
 
             // Push overlapping bodies apart (positions only, so no energy is added).
+            Vector2 n, point;
+            float depth;
             for (int k = 0; k < PositionIterations; k++)
                 foreach (Contact c in active)
                 {
-                    Vector2 n, point;
-                    float depth;
                     Measure(c.A, c.B, out n, out depth, out point);
                     Body a = c.A.Body, b = c.B.Body;
                     float im = a.invMass + b.invMass, push = Math.Min(0.4f * (depth - Slop), 2f);
                     if (push <= 0 || im <= 0) continue;
-                    Vector2 p = n * (push / im);
-                    a.pos += p * a.invMass;
-                    b.pos -= p * b.invMass;
+                    a.pos += n * (push / im * a.invMass);
+                    b.pos -= n * (push / im * b.invMass);
                 }
         }
 
@@ -264,7 +228,7 @@ namespace FarseerPhysics.Dynamics
 
         void Touch(Fixture a, Fixture b)
         {
-            if (a.Body == b.Body || !a.Accepts(b)) return;
+            if (!a.Accepts(b)) return;
             if (!(a.shape is CircleShape)) { Fixture t = a; a = b; b = t; }
             if (!(a.shape is CircleShape)) return;   // rectangle against rectangle is not simulated
             long key = a.id < b.id ? ((long)a.id << 32) | (uint)b.id : ((long)b.id << 32) | (uint)a.id;
@@ -273,22 +237,10 @@ namespace FarseerPhysics.Dynamics
             Vector2 n, point;
             float depth;
             if (!Measure(a, b, out n, out depth, out point)) return;
-            if (c == null)
-            {
-                c = new Contact(a, b, key);
-                contacts.Add(key, c);
-                begun.Add(c);
-            }
-            c.Stamp = stamp;
-            c.Normal = n;
-            c.Depth = depth;
-            c.Point = point;
+            if (c == null) begun.Add(contacts[key] = c = new Contact(a, b, key));
+            c.Stamp = stamp; c.Normal = n; c.Depth = depth; c.Point = point;
         }
 
-        static void Separate(Contact c)
-        {
-            c.A.RaiseSeparation(c.B);
-            c.B.RaiseSeparation(c.A);
-        }
+        static void Separate(Contact c) { c.A.RaiseSeparation(c.B); c.B.RaiseSeparation(c.A); }
     }
 }
