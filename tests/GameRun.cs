@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
@@ -63,6 +64,9 @@ namespace Tests
             Guide.SimulateTrialMode = trial;
             foreach (FieldInfo field in typeof(localPlayers).GetFields())
                 Array.Clear((Array)field.GetValue(null));
+            // MonoGame starts its sound system once a process: let it start again for this game.
+            FieldInfo sound = typeof(SoundEffect).GetField("_systemState", BindingFlags.NonPublic | BindingFlags.Static);
+            sound.SetValue(null, Enum.ToObject(sound.FieldType, 0));
 
             using (GameStateManagementGame game = new GameStateManagementGame())
             {
