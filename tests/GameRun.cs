@@ -10,6 +10,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using AvatarRagdollsEngine;
 using FarseerPhysics.Dynamics;
+using FarseerPhysics.Factories;
 using GameStateManagement;
 using VirtualControllers;
 using Xunit;
@@ -36,6 +37,7 @@ namespace Tests
         Func<bool> condition;
         int waited;
         bool started, finished;
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo failure;
 
         // MonoGame keeps the GL entry points of the first game; holding the GL libraries keeps them
         // valid for the games after it in this process.
@@ -74,11 +76,29 @@ namespace Tests
                 run.script = script(run).GetEnumerator();
                 game.Components.Add(run);
                 game.Run();
+                if (run.failure != null)
+                    run.failure.Throw();
                 return run.finished;
             }
         }
 
+        /// <summary>
+        /// A failed step ends the game the ordinary way, and Play throws it again.
+        /// </summary>
         public override void Update(GameTime gameTime)
+        {
+            try
+            {
+                Step();
+            }
+            catch (Exception e)
+            {
+                failure = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e);
+                TheGame.Exit();
+            }
+        }
+
+        void Step()
         {
             if (!started)
             {
@@ -201,6 +221,56 @@ namespace Tests
         public Body Ball(int player)
         {
             return Field<Fixture[]>(Round, "bouncingball")[player].Body;
+        }
+
+        /// <summary>
+        /// Takes every platform out of the round, leaving the ground and the walls.
+        /// </summary>
+        public void ClearPlatforms()
+        {
+            List<Fixture2Primitive> platforms = Field<List<Fixture2Primitive>>(Round, "worldobjects");
+            foreach (Fixture2Primitive platform in platforms)
+                Round.fWorld.RemoveBody(platform._fixture.Body);
+            platforms.Clear();
+        }
+
+        /// <summary>
+        /// Adds a platform of a type (the number of GameplayScreen's platform enum) the way the
+        /// round spawns them: a static box, a sensor for lifters.
+        /// </summary>
+        public Fixture Platform(int type, float x, float y, float width = 24, float height = 2)
+        {
+            Fixture fixture = FixtureFactory.CreateRectangle(Round.fWorld, width, height, 2);
+            fixture.Body.SetTransform(new Vector2(x, y), 0);
+            Type platformType = typeof(GameplayScreen).GetNestedType("platform", BindingFlags.NonPublic);
+            Type dataType = typeof(GameplayScreen).GetNestedType("userData", BindingFlags.NonPublic);
+            fixture.UserData = Activator.CreateInstance(dataType, Enum.ToObject(platformType, type), 0.0);
+            fixture.Body.IsStatic = true;
+            fixture.IsSensor = type == 5;
+            fixture.Friction = 5;
+            GeometricPrimitive ground = Field<GeometricPrimitive>(Round, "ground");
+            Field<List<Fixture2Primitive>>(Round, "worldobjects").Add(new Fixture2Primitive(ref fixture, ref ground, width));
+            return fixture;
+        }
+
+        public static int TypeOf(Fixture platform)
+        {
+            return (int)platform.UserData.GetType().GetField("_type").GetValue(platform.UserData);
+        }
+
+        /// <summary>
+        /// Puts a player's ball at rest at a point, with the water far below it.
+        /// </summary>
+        public void Drop(int player, float x, float y)
+        {
+            Ball(player).SetTransform(new Vector2(x, y), 0);
+            Ball(player).LinearVelocity = Vector2.Zero;
+            SetField(Round, "waterLevel", y - 150);
+        }
+
+        public int Count(string sound)
+        {
+            return Sounds.Count(name => name == "Sounds/" + sound);
         }
 
         public static T Field<T>(object owner, string name)
