@@ -63,6 +63,8 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("GAMEPADS", pads.ToString());
             Environment.SetEnvironmentVariable("EASYSTORAGE_ROOT", SaveRoot);
+            if (Directory.Exists(SaveRoot))
+                Directory.Delete(SaveRoot, true);
             Guide.SimulateTrialMode = trial;
             foreach (FieldInfo field in typeof(localPlayers).GetFields())
                 Array.Clear((Array)field.GetValue(null));
