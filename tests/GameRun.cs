@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -35,7 +37,7 @@ namespace Tests
 
         IEnumerator<Func<bool>> script;
         Func<bool> condition;
-        int waited;
+        int waited, steps;
         bool started, finished;
         System.Runtime.ExceptionServices.ExceptionDispatchInfo failure;
 
@@ -72,16 +74,52 @@ namespace Tests
             FieldInfo sound = typeof(SoundEffect).GetField("_systemState", BindingFlags.NonPublic | BindingFlags.Static);
             sound.SetValue(null, Enum.ToObject(sound.FieldType, 0));
 
-            using (GameStateManagementGame game = new GameStateManagementGame())
+            GameRun run = null;
+            Exception error = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
             {
-                GameRun run = new GameRun(game);
-                run.script = script(run).GetEnumerator();
-                game.Components.Add(run);
-                game.Run();
-                if (run.failure != null)
-                    run.failure.Throw();
-                return run.finished;
+                Games.Add(() =>
+                {
+                    try
+                    {
+                        using (GameStateManagementGame game = new GameStateManagementGame())
+                        {
+                            run = new GameRun(game);
+                            run.script = script(run).GetEnumerator();
+                            game.Components.Add(run);
+                            game.Run();
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                    done.Set();
+                });
+                done.Wait();
             }
+            if (error != null)
+                throw error;
+            if (run.failure != null)
+                run.failure.Throw();
+            return run.finished;
+        }
+
+        // MonoGame takes the thread of the first game for the one its GL calls belong to: every
+        // game of the test process runs on one thread.
+        static readonly BlockingCollection<Action> Games = GameThread();
+
+        static BlockingCollection<Action> GameThread()
+        {
+            BlockingCollection<Action> games = new BlockingCollection<Action>();
+            Thread thread = new Thread(() =>
+            {
+                foreach (Action game in games.GetConsumingEnumerable())
+                    game();
+            });
+            thread.IsBackground = true;
+            thread.Start();
+            return games;
         }
 
         /// <summary>
@@ -110,12 +148,15 @@ namespace Tests
             }
             if (condition != null && !condition())
             {
-                Assert.True(++waited < TimeoutFrames, "timed out waiting");
+                Assert.True(++waited < TimeoutFrames, "timed out waiting at step " + steps);
                 return;
             }
             waited = 0;
             if (script.MoveNext())
+            {
                 condition = script.Current;
+                steps++;
+            }
             else
             {
                 finished = true;
