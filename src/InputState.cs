@@ -1,3 +1,4 @@
+using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 
@@ -42,18 +43,8 @@ namespace AvatarRagdollsEngine
         /// </summary>
         public bool IsNewKeyPress(Keys key, PlayerIndex? controllingPlayer, out PlayerIndex playerIndex)
         {
-            for (int i = 0; i < MaxInputs; i++)
-            {
-                playerIndex = controllingPlayer ?? (PlayerIndex)i;
-                int p = (int)playerIndex;
-
-                if (CurrentKeyboardStates[p].IsKeyDown(key) && LastKeyboardStates[p].IsKeyUp(key))
-                    return true;
-                if (controllingPlayer.HasValue)
-                    break;
-            }
-            playerIndex = controllingPlayer ?? PlayerIndex.One;
-            return false;
+            return IsNewPress(controllingPlayer, out playerIndex,
+                i => CurrentKeyboardStates[i].IsKeyDown(key) && LastKeyboardStates[i].IsKeyUp(key));
         }
 
         /// <summary>
@@ -61,12 +52,20 @@ namespace AvatarRagdollsEngine
         /// </summary>
         public bool IsNewButtonPress(Buttons button, PlayerIndex? controllingPlayer, out PlayerIndex playerIndex)
         {
+            return IsNewPress(controllingPlayer, out playerIndex,
+                i => CurrentGamePadStates[i].IsButtonDown(button) && LastGamePadStates[i].IsButtonUp(button));
+        }
+
+        /// <summary>
+        /// Asks the controlling player or, for null, each player in turn.
+        /// </summary>
+        bool IsNewPress(PlayerIndex? controllingPlayer, out PlayerIndex playerIndex, Func<int, bool> isNewPress)
+        {
             for (int i = 0; i < MaxInputs; i++)
             {
                 playerIndex = controllingPlayer ?? (PlayerIndex)i;
-                int p = (int)playerIndex;
 
-                if (CurrentGamePadStates[p].IsButtonDown(button) && LastGamePadStates[p].IsButtonUp(button))
+                if (isNewPress((int)playerIndex))
                     return true;
                 if (controllingPlayer.HasValue)
                     break;
