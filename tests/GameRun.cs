@@ -1,12 +1,11 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
@@ -39,15 +38,7 @@ namespace Tests
         Func<bool> condition;
         int waited, steps;
         bool started, finished;
-        System.Runtime.ExceptionServices.ExceptionDispatchInfo failure;
-
-        // MonoGame keeps the GL entry points of the first game; holding the GL libraries keeps them
-        // valid for the games after it in this process.
-        static GameRun()
-        {
-            foreach (string library in new[] { "libGLdispatch.so.0", "libGL.so.1", "libEGL.so.1" })
-                System.Runtime.InteropServices.NativeLibrary.Load(library);
-        }
+        Exception failure;
 
         GameRun(GameStateManagementGame game) : base(game)
         {
@@ -58,72 +49,58 @@ namespace Tests
         }
 
         /// <summary>
-        /// Starts a game with the given number of pads and runs the script; true when the script
-        /// ran to its end, false when the game ended first.
+        /// Starts a game with the given number of pads and runs the script, in a process of its
+        /// own (this assembly's Main); true when the script ran to its end, false when the game
+        /// ended first.
         /// </summary>
         public static bool Play(int pads, Func<GameRun, IEnumerable<Func<bool>>> script, bool trial = true)
         {
-            Environment.SetEnvironmentVariable("GAMEPADS", pads.ToString());
-            Environment.SetEnvironmentVariable("EASYSTORAGE_ROOT", SaveRoot);
             if (Directory.Exists(SaveRoot))
                 Directory.Delete(SaveRoot, true);
-            Guide.SimulateTrialMode = trial;
-            foreach (FieldInfo field in typeof(localPlayers).GetFields())
-                Array.Clear((Array)field.GetValue(null));
-            // MonoGame starts its sound system once a process: let it start again for this game.
-            FieldInfo sound = typeof(SoundEffect).GetField("_systemState", BindingFlags.NonPublic | BindingFlags.Static);
-            sound.SetValue(null, Enum.ToObject(sound.FieldType, 0));
-
-            GameRun run = null;
-            Exception error = null;
-            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            ProcessStartInfo start = new ProcessStartInfo("dotnet");
+            foreach (string argument in new[] { typeof(GameRun).Assembly.Location, script.Method.DeclaringType.FullName, script.Method.Name, trial.ToString() })
+                start.ArgumentList.Add(argument);
+            start.Environment["GAMEPADS"] = pads.ToString();
+            start.Environment["EASYSTORAGE_ROOT"] = SaveRoot;
+            start.RedirectStandardOutput = start.RedirectStandardError = true;
+            using (Process game = Process.Start(start))
             {
-                Games.Add(() =>
-                {
-                    try
-                    {
-                        using (GameStateManagementGame game = new GameStateManagementGame())
-                        {
-                            run = new GameRun(game);
-                            run.script = script(run).GetEnumerator();
-                            game.Components.Add(run);
-                            game.Run();
-                        }
-                    }
-                    catch (Exception e)
-                    {
-                        error = e;
-                    }
-                    done.Set();
-                });
-                done.Wait();
+                Task<string> output = game.StandardOutput.ReadToEndAsync(), errors = game.StandardError.ReadToEndAsync();
+                if (!game.WaitForExit(600000))
+                    game.Kill(true);
+                game.WaitForExit();
+                Assert.True(game.ExitCode == 0 || game.ExitCode == Ended, "the game failed (" + game.ExitCode + "):\n" + output.Result + errors.Result);
+                return game.ExitCode == 0;
             }
-            if (error != null)
-                throw error;
-            if (run.failure != null)
-                run.failure.Throw();
-            return run.finished;
         }
 
-        // MonoGame takes the thread of the first game for the one its GL calls belong to: every
-        // game of the test process runs on one thread.
-        static readonly BlockingCollection<Action> Games = GameThread();
+        const int Ended = 3;
 
-        static BlockingCollection<Action> GameThread()
+        /// <summary>
+        /// The process of one game: runs the script named by its class and method.
+        /// </summary>
+        static int Main(string[] args)
         {
-            BlockingCollection<Action> games = new BlockingCollection<Action>();
-            Thread thread = new Thread(() =>
+            MethodInfo method = typeof(GameRun).Assembly.GetType(args[0]).GetMethod(args[1], BindingFlags.NonPublic | BindingFlags.Static);
+            Func<GameRun, IEnumerable<Func<bool>>> script = method.CreateDelegate<Func<GameRun, IEnumerable<Func<bool>>>>();
+            Guide.SimulateTrialMode = bool.Parse(args[2]);
+            using (GameStateManagementGame game = new GameStateManagementGame())
             {
-                foreach (Action game in games.GetConsumingEnumerable())
-                    game();
-            });
-            thread.IsBackground = true;
-            thread.Start();
-            return games;
+                GameRun run = new GameRun(game);
+                run.script = script(run).GetEnumerator();
+                game.Components.Add(run);
+                game.Run();
+                if (run.failure != null)
+                {
+                    Console.Error.WriteLine(run.failure);
+                    return 1;
+                }
+                return run.finished ? 0 : Ended;
+            }
         }
 
         /// <summary>
-        /// A failed step ends the game the ordinary way, and Play throws it again.
+        /// A failed step ends the game the ordinary way, and Main reports it.
         /// </summary>
         public override void Update(GameTime gameTime)
         {
@@ -133,7 +110,7 @@ namespace Tests
             }
             catch (Exception e)
             {
-                failure = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e);
+                failure = e;
                 TheGame.Exit();
             }
         }
@@ -160,7 +137,6 @@ namespace Tests
             else
             {
                 finished = true;
-                Microsoft.Xna.Framework.Media.MediaPlayer.Stop();
                 TheGame.Exit();
             }
         }
