@@ -11,7 +11,7 @@ namespace AvatarRagdollsEngine
     /// Base class for shapes built in code. Subclasses add vertices and clockwise
     /// triangles, then call InitializePrimitive. Drawn lit with a BasicEffect.
     /// </summary>
-    public abstract class GeometricPrimitive : IDisposable
+    public abstract class GeometricPrimitive
     {
         List<VertexPositionNormalTexture> vertices = new List<VertexPositionNormalTexture>();
         List<short> indices = new List<short>();
@@ -70,13 +70,6 @@ namespace AvatarRagdollsEngine
                 pass.Apply();
                 device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, indexBuffer.IndexCount / 3);
             }
-        }
-
-        public void Dispose()
-        {
-            if (vertexBuffer != null) vertexBuffer.Dispose();
-            if (indexBuffer != null) indexBuffer.Dispose();
-            if (effect != null) effect.Dispose();
         }
     }
 

@@ -34,8 +34,6 @@ namespace EasyStorage
 
         static string PathOf(string containerName, string fileName)
         {
-            CheckName(containerName, "containerName");
-            CheckName(fileName, "fileName");
             string root = Environment.GetEnvironmentVariable("EASYSTORAGE_ROOT");
             if (string.IsNullOrEmpty(root))
             {
@@ -43,12 +41,6 @@ namespace EasyStorage
                 root = Path.Combine(string.IsNullOrEmpty(data) ? AppContext.BaseDirectory : data, "EasyStorage");
             }
             return Path.Combine(root, containerName, fileName);
-        }
-
-        static void CheckName(string name, string param)
-        {
-            if (string.IsNullOrEmpty(name) || name == "." || name == ".." || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-                throw new ArgumentException("Invalid name: '" + name + "'.", param);
         }
     }
 }

@@ -29,7 +29,6 @@ namespace FarseerPhysics.Dynamics
         /// <summary>Setting it moves the body at once, static ones too.</summary>
         public Vector2 Position { get => pos; set => pos = value; }
         public float Rotation => angle;
-        public float Mass => mass;
         public Vector2 LinearVelocity { get => vel; set { if (type == BodyType.Dynamic) vel = value; } }
         public float AngularVelocity { get => angVel; set { if (type == BodyType.Dynamic) angVel = value; } }
 
@@ -54,7 +53,7 @@ namespace FarseerPhysics.Dynamics
 
         public void SetTransform(Vector2 position, float angle) { pos = position; this.angle = angle; }
 
-        public void GetTransform(out Transform t) { t.Position = pos; t.Angle = angle; }
+        public void GetTransform(out Transform t) { t.Angle = angle; }
 
         /// <summary>Changes the velocity at once by impulse / mass.</summary>
         public void ApplyLinearImpulse(Vector2 impulse) { vel += impulse * invMass; }

@@ -9,9 +9,7 @@ namespace FarseerPhysics.DebugViews
 {
     public class DebugViewXNA
     {
-        readonly World world;
-
-        public DebugViewXNA(World world) { this.world = world; }
+        public DebugViewXNA(World world) { }
 
         public Color DefaultShapeColor { get; set; }
         public Color SleepingShapeColor { get; set; }

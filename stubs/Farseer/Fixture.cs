@@ -7,7 +7,7 @@ using FarseerPhysics.Dynamics.Contacts;
 namespace FarseerPhysics.Dynamics
 {
     [Flags]
-    public enum Category { None = 0, Cat1 = 1, All = int.MaxValue }
+    public enum Category { Cat1 = 1, All = int.MaxValue }
 
     public class CollisionFilter
     {

@@ -64,8 +64,7 @@ namespace Microsoft.Xna.Framework.GamerServices
     {
         /// <summary>A fresh stream over the blank 64x64 placeholder PNG (embedded resource).</summary>
         public Stream GetGamerPicture() =>
-            typeof(GamerProfile).Assembly.GetManifestResourceStream("GamerServices.GamerPicture.png")
-            ?? throw new InvalidOperationException("Embedded resource GamerServices.GamerPicture.png is missing.");
+            typeof(GamerProfile).Assembly.GetManifestResourceStream("GamerServices.GamerPicture.png");
     }
 
     /// <summary>The game is unpaid: trial mode until a test sets SimulateTrialMode = false.</summary>
@@ -76,10 +75,10 @@ namespace Microsoft.Xna.Framework.GamerServices
         public static void ShowMarketplace(PlayerIndex player) { }
     }
 
-    public enum AvatarRendererState { Loading, Ready, Unavailable }
-    public enum AvatarEye { Neutral, Happy, Sad, Angry, Blink }
-    public enum AvatarMouth { Neutral, Happy, Sad, Angry, Laughing }
-    public enum AvatarAnimationPreset { Stand0, Stand1, Stand2, Stand3, Stand4, Stand5, Stand6, Stand7, Clap, Wave, Celebrate }
+    public enum AvatarRendererState { Ready }
+    public enum AvatarEye { Happy }
+    public enum AvatarMouth { Happy }
+    public enum AvatarAnimationPreset { Stand2 }
 
     public struct AvatarExpression
     {
@@ -99,23 +98,21 @@ namespace Microsoft.Xna.Framework.GamerServices
         /// <summary>Queued: a later GamerServicesComponent.Update completes it, then runs the callback.</summary>
         public static IAsyncResult BeginGetFromGamer(Gamer gamer, AsyncCallback callback, object state)
         {
-            if (gamer == null) throw new ArgumentNullException(nameof(gamer));
             Request r = new Request { Callback = callback, AsyncState = state };
-            lock (pending) pending.Add(r);
+            pending.Add(r);
             return r;
         }
 
         public static AvatarDescription EndGetFromGamer(IAsyncResult result)
         {
-            Request r = result as Request ?? throw new ArgumentException("Not from BeginGetFromGamer.", nameof(result));
-            r.Complete(); // ended early: its callback still runs in the next Update
+            ((Request)result).Complete(); // ended early: its callback still runs in the next Update
             return new AvatarDescription();
         }
 
         internal static void CompletePending()
         {
-            Request[] ready;
-            lock (pending) { ready = pending.ToArray(); pending.Clear(); }
+            Request[] ready = pending.ToArray();
+            pending.Clear();
             foreach (Request r in ready)
             {
                 r.Complete();
@@ -126,7 +123,7 @@ namespace Microsoft.Xna.Framework.GamerServices
         sealed class Request : IAsyncResult
         {
             readonly ManualResetEvent done = new ManualResetEvent(false);
-            volatile bool completed;
+            bool completed;
             public AsyncCallback Callback;
             public object AsyncState { get; set; }
             public WaitHandle AsyncWaitHandle => done;
@@ -139,10 +136,7 @@ namespace Microsoft.Xna.Framework.GamerServices
     /// <summary>Plain renderer: always Ready, keeps its matrices, draws nothing.</summary>
     public class AvatarRenderer : IDisposable
     {
-        public AvatarRenderer(AvatarDescription description)
-        {
-            if (description == null) throw new ArgumentNullException(nameof(description));
-        }
+        public AvatarRenderer(AvatarDescription description) { }
 
         public AvatarRendererState State => AvatarRendererState.Ready;
         public bool IsDisposed { get; private set; }
@@ -151,18 +145,13 @@ namespace Microsoft.Xna.Framework.GamerServices
         public Matrix Projection { get; set; } = Matrix.Identity;
         public Vector3 AmbientLightColor { get; set; }
 
-        public void Draw(IList<Matrix> bones, AvatarExpression expression)
-        {
-            if (IsDisposed) throw new ObjectDisposedException(nameof(AvatarRenderer));
-        }
+        public void Draw(IList<Matrix> bones, AvatarExpression expression) { }
 
         public void Dispose() => IsDisposed = true;
     }
 
     public class AvatarAnimation
     {
-        TimeSpan position;
-
         public AvatarAnimation(AvatarAnimationPreset preset)
         {
             Matrix[] bones = new Matrix[71];
@@ -172,11 +161,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         public ReadOnlyCollection<Matrix> BoneTransforms { get; }
 
-        /// <summary>Advances the clip time (2 s, wrapping when looped); the pose stays the bind pose.</summary>
-        public void Update(TimeSpan elapsed, bool loop)
-        {
-            position += elapsed;
-            if (position.TotalSeconds >= 2) position = loop ? TimeSpan.FromTicks(position.Ticks % (2 * TimeSpan.TicksPerSecond)) : TimeSpan.FromSeconds(2);
-        }
+        /// <summary>The pose stays the bind pose.</summary>
+        public void Update(TimeSpan elapsed, bool loop) { }
     }
 }

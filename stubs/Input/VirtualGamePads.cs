@@ -10,7 +10,7 @@ namespace VirtualControllers
     public class VirtualGamePads : GameComponent
     {
         /// <summary>What each column of <see cref="PadKeys"/> presses.</summary>
-        public static readonly Buttons[] KeyButtons =
+        static readonly Buttons[] KeyButtons =
         {
             Buttons.A, Buttons.B, Buttons.X, Buttons.Y, Buttons.Back, Buttons.Start,
             Buttons.DPadUp, Buttons.DPadDown, Buttons.DPadLeft, Buttons.DPadRight,
@@ -19,7 +19,7 @@ namespace VirtualControllers
         };
 
         /// <summary>The keys of pads 1..4, one row per pad, in the order of <see cref="KeyButtons"/>.</summary>
-        public static readonly Keys[][] PadKeys =
+        static readonly Keys[][] PadKeys =
         {
             new[] { Keys.J, Keys.K, Keys.U, Keys.I, Keys.Back, Keys.Tab, Keys.T, Keys.G, Keys.F, Keys.H, Keys.A, Keys.D, Keys.Q, Keys.E, Keys.Z, Keys.C },
             new[] { Keys.D1, Keys.D2, Keys.D3, Keys.D4, Keys.D5, Keys.D6, Keys.F1, Keys.F2, Keys.F3, Keys.F4, Keys.D7, Keys.D8, Keys.D9, Keys.D0, Keys.F5, Keys.F6 },
