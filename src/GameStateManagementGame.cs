@@ -56,11 +56,5 @@ namespace GameStateManagement
 
             base.Draw(gameTime);
         }
-
-        protected override void Dispose(bool disposing)
-        {
-            SignedInGamer.SignedIn -= OnSignedIn;
-            base.Dispose(disposing);
-        }
     }
 }

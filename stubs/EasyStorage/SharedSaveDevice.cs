@@ -15,7 +15,6 @@ namespace EasyStorage
         /// <summary>Runs loadAction on the file's stream before returning; a missing file is skipped.</summary>
         public void Load(string containerName, string fileName, FileAction loadAction)
         {
-            if (loadAction == null) throw new ArgumentNullException("loadAction");
             string path = PathOf(containerName, fileName);
             if (!File.Exists(path)) return;
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -25,7 +24,6 @@ namespace EasyStorage
         /// <summary>Writes the file at once (no device to wait for); the action may close the stream.</summary>
         public void SaveAsync(string containerName, string fileName, FileAction saveAction)
         {
-            if (saveAction == null) throw new ArgumentNullException("saveAction");
             string path = PathOf(containerName, fileName);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))

@@ -35,7 +35,6 @@ namespace VirtualControllers
             Buttons.DPadUp, Buttons.DPadDown, Buttons.DPadLeft, Buttons.DPadRight,
         };
 
-        readonly object sync = new object();
         readonly Buttons[] held = new Buttons[4];
         readonly Vector2[] left = new Vector2[4], right = new Vector2[4], triggers = new Vector2[4];
         IntPtr[] pads = new IntPtr[0];
@@ -47,18 +46,19 @@ namespace VirtualControllers
 
         public void Hold(PlayerIndex pad, Buttons buttons, bool down)
         {
-            lock (sync) held[(int)pad] = down ? held[(int)pad] | buttons : held[(int)pad] & ~buttons;
+            held[(int)pad] = down ? held[(int)pad] | buttons : held[(int)pad] & ~buttons;
         }
 
         /// <summary>Sticks -1..1 with y up (as XNA); triggers 0..1. Keys and Hold flags override them.</summary>
         public void SetSticks(PlayerIndex pad, Vector2 leftStick, Vector2 rightStick)
         {
-            lock (sync) { left[(int)pad] = leftStick; right[(int)pad] = rightStick; }
+            left[(int)pad] = leftStick;
+            right[(int)pad] = rightStick;
         }
 
         public void SetTriggers(PlayerIndex pad, float leftTrigger, float rightTrigger)
         {
-            lock (sync) triggers[(int)pad] = new Vector2(leftTrigger, rightTrigger);
+            triggers[(int)pad] = new Vector2(leftTrigger, rightTrigger);
         }
 
         public override void Initialize()
@@ -78,21 +78,20 @@ namespace VirtualControllers
         public override void Update(GameTime gameTime)
         {
             KeyboardState keyboard = Keyboard.GetState();
-            lock (sync)
-                for (int p = 0; p < pads.Length; p++)
-                {
-                    Buttons b = held[p];
-                    for (int k = 0; k < KeyButtons.Length; k++)
-                        if (keyboard.IsKeyDown(PadKeys[p][k])) b |= KeyButtons[k];
-                    for (int s = 0; s < SdlButtons.Length; s++)
-                        SDL_JoystickSetVirtualButton(pads[p], s, (byte)((b & SdlButtons[s]) != 0 ? 1 : 0));
-                    Axis(p, 0, Dir(b, Buttons.LeftThumbstickLeft, Buttons.LeftThumbstickRight, left[p].X));
-                    Axis(p, 1, -Dir(b, Buttons.LeftThumbstickDown, Buttons.LeftThumbstickUp, left[p].Y));
-                    Axis(p, 2, Dir(b, Buttons.RightThumbstickLeft, Buttons.RightThumbstickRight, right[p].X));
-                    Axis(p, 3, -Dir(b, Buttons.RightThumbstickDown, Buttons.RightThumbstickUp, right[p].Y));
-                    Trigger(p, 4, (b & Buttons.LeftTrigger) != 0 ? 1f : triggers[p].X);
-                    Trigger(p, 5, (b & Buttons.RightTrigger) != 0 ? 1f : triggers[p].Y);
-                }
+            for (int p = 0; p < pads.Length; p++)
+            {
+                Buttons b = held[p];
+                for (int k = 0; k < KeyButtons.Length; k++)
+                    if (keyboard.IsKeyDown(PadKeys[p][k])) b |= KeyButtons[k];
+                for (int s = 0; s < SdlButtons.Length; s++)
+                    SDL_JoystickSetVirtualButton(pads[p], s, (byte)((b & SdlButtons[s]) != 0 ? 1 : 0));
+                Axis(p, 0, Dir(b, Buttons.LeftThumbstickLeft, Buttons.LeftThumbstickRight, left[p].X));
+                Axis(p, 1, -Dir(b, Buttons.LeftThumbstickDown, Buttons.LeftThumbstickUp, left[p].Y));
+                Axis(p, 2, Dir(b, Buttons.RightThumbstickLeft, Buttons.RightThumbstickRight, right[p].X));
+                Axis(p, 3, -Dir(b, Buttons.RightThumbstickDown, Buttons.RightThumbstickUp, right[p].Y));
+                Trigger(p, 4, (b & Buttons.LeftTrigger) != 0 ? 1f : triggers[p].X);
+                Trigger(p, 5, (b & Buttons.RightTrigger) != 0 ? 1f : triggers[p].Y);
+            }
             base.Update(gameTime);
         }
 
@@ -109,31 +108,9 @@ namespace VirtualControllers
         void Trigger(int pad, int axis, float v) =>
             SDL_JoystickSetVirtualAxis(pads[pad], axis, (short)Math.Round(-32768f + MathHelper.Clamp(v, 0f, 1f) * 65535f));
 
-        protected override void Dispose(bool disposing)
-        {
-            // Detach so a later Game in this process starts again at PlayerIndex.One (skipped if SDL is already shut down).
-            if (pads.Length > 0 && SDL_WasInit(SDL_INIT_JOYSTICK) != 0)
-                foreach (IntPtr pad in pads)
-                {
-                    int id = SDL_JoystickInstanceID(pad);
-                    SDL_JoystickClose(pad);
-                    for (int d = SDL_NumJoysticks() - 1; d >= 0; d--)
-                        if (SDL_JoystickGetDeviceInstanceID(d) == id) SDL_JoystickDetachVirtual(d);
-                }
-            pads = new IntPtr[0];
-            base.Dispose(disposing);
-        }
-
         const string Sdl = "libSDL2-2.0.so.0";
-        const uint SDL_INIT_JOYSTICK = 0x200;
         [DllImport(Sdl)] static extern int SDL_JoystickAttachVirtual(int type, int naxes, int nbuttons, int nhats);
-        [DllImport(Sdl)] static extern int SDL_JoystickDetachVirtual(int deviceIndex);
         [DllImport(Sdl)] static extern IntPtr SDL_JoystickOpen(int deviceIndex);
-        [DllImport(Sdl)] static extern void SDL_JoystickClose(IntPtr joystick);
-        [DllImport(Sdl)] static extern int SDL_JoystickInstanceID(IntPtr joystick);
-        [DllImport(Sdl)] static extern int SDL_JoystickGetDeviceInstanceID(int deviceIndex);
-        [DllImport(Sdl)] static extern int SDL_NumJoysticks();
-        [DllImport(Sdl)] static extern uint SDL_WasInit(uint flags);
         [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
         [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualAxis(IntPtr joystick, int axis, short value);
         [DllImport(Sdl)] static extern IntPtr SDL_GetError();
