@@ -78,11 +78,20 @@ namespace Tests
             run.Drop(0, 0, 40);
             ball.LinearVelocity = new Vector2(0, 55);
             yield return () => ball.Position.Y > 68;
+            // Passing through from below does not light it.
+            Assert.Equal(0.0, (double)platform.UserData.GetType().GetField("_touched").GetValue(platform.UserData));
             // Then it lands on the platform twice, never falling below its top.
             int jumps = run.Count("CARTOON-BUBBLE-RISE-LRG");
             float lowest = float.MaxValue;
             yield return () => { lowest = Math.Min(lowest, ball.Position.Y); return run.Count("CARTOON-BUBBLE-RISE-LRG") == jumps + 2; };
             Assert.True(lowest > 66, "it fell through: " + lowest);
+
+            // A near miss: it peaks just above the platform's middle, still inside it, and lands on it.
+            run.Drop(0, 0, 40);
+            ball.LinearVelocity = new Vector2(0, (float)Math.Sqrt(2 * 30 * 23.9));
+            jumps = run.Count("CARTOON-BUBBLE-RISE-LRG");
+            yield return () => run.Count("CARTOON-BUBBLE-RISE-LRG") > jumps;
+            Assert.True(ball.Position.Y > 66, "it fell through: " + ball.Position.Y);
 
             // From the side a platform lets the ball through; a barrier stops it.
             ball.IgnoreGravity = true;
@@ -127,10 +136,14 @@ namespace Tests
             Assert.True(ball.LinearVelocity.Y > 80);
 
             Fixture falling = run.Platform(2, 0, 400);
+            run.Platform(0, 4, 384);
             run.Drop(0, 0, 415);
             yield return () => !falling.Body.IsStatic;
             yield return run.Frames(20);
             Assert.True(falling.Body.Position.Y < 399);
+            // It lands on the platform below and stays there.
+            yield return run.Frames(100);
+            Assert.InRange(falling.Body.Position.Y, 385.5f, 386.5f);
 
             Fixture moving = run.Platform(9, 0, 500);
             yield return run.Frames(30);

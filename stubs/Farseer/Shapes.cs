@@ -1,5 +1,5 @@
 // Stand-in for Farseer Physics: a small 2D physics of its own, written from what GameplayScreen calls.
-// Shapes (a circle and a rectangle centred on its body) and the two collision tests the game needs.
+// Shapes (a circle and a rectangle centred on its body) and the three collision tests the game needs.
 using System;
 using Microsoft.Xna.Framework;
 
@@ -53,8 +53,9 @@ namespace FarseerPhysics.Collision.Shapes
 
 namespace FarseerPhysics.Collision
 {
-    /// <summary>Circle against circle or rectangle. The normal points from the other shape toward
-    /// the circle; depth &gt; 0 is overlap. False when the gap is wider than margin.</summary>
+    /// <summary>Circle against circle or rectangle, and rectangle against rectangle. The normal points
+    /// from the other shape toward the first; depth &gt; 0 is overlap. False (or no points) when the gap
+    /// is wider than margin.</summary>
     internal static class Collide
     {
         internal static bool Circles(Vector2 a, float ra, Vector2 b, float rb, float margin,
@@ -95,5 +96,54 @@ namespace FarseerPhysics.Collision
             point = c - n * (r - depth * 0.5f);
             return depth > -margin;
         }
+
+        /// <summary>The face of the two boxes that overlaps least holds the other box's nearest edge:
+        /// that edge, cut to the face's length, gives up to two points within margin of the face.</summary>
+        internal static int Boxes(Vector2 a, float angleA, Vector2 ha, Vector2 b, float angleB, Vector2 hb, float margin,
+                                  out Vector2 n, out float depth, Vector2[] points)
+        {
+            Vector2 d = a - b;
+            n = Vector2.UnitY;
+            depth = float.MaxValue;
+            bool onB = true;
+            for (int k = 0; k < 4; k++)
+            {
+                Vector2 axis = Axis(k < 2 ? angleB : angleA, k % 2);
+                float overlap = Extent(ha, angleA, axis) + Extent(hb, angleB, axis) - Math.Abs(Vector2.Dot(d, axis));
+                if (overlap < depth) { depth = overlap; n = Vector2.Dot(d, axis) < 0 ? -axis : axis; onB = k < 2; }
+            }
+            if (depth <= -margin) return 0;
+
+            // The face: its outward normal, middle, direction and half length.
+            Vector2 normal = onB ? n : -n, hf = onB ? hb : ha, hi = onB ? ha : hb;
+            float angleF = onB ? angleB : angleA, angleI = onB ? angleA : angleB;
+            Vector2 face = (onB ? b : a) + normal * Extent(hf, angleF, normal), along = new Vector2(-normal.Y, normal.X);
+            float length = Extent(hf, angleF, along);
+
+            // The edge of the other box that faces it most.
+            Vector2 u = Axis(angleI, 0), v = Axis(angleI, 1);
+            bool acrossU = Math.Abs(Vector2.Dot(u, normal)) >= Math.Abs(Vector2.Dot(v, normal));
+            Vector2 facing = acrossU ? u : v;
+            if (Vector2.Dot(facing, normal) > 0) facing = -facing;
+            Vector2 middle = (onB ? a : b) + facing * (acrossU ? hi.X : hi.Y), side = acrossU ? v * hi.Y : u * hi.X;
+            Vector2 e1 = middle - side, e2 = middle + side;
+            float s1 = Vector2.Dot(e1 - face, along), s2 = Vector2.Dot(e2 - face, along);
+
+            int count = 0;
+            foreach (float s in new[] { s1, s2 })
+            {
+                Vector2 p = Vector2.Lerp(e1, e2, MathHelper.Clamp((MathHelper.Clamp(s, -length, length) - s1) / (s2 - s1), 0, 1));
+                float gap = Vector2.Dot(p - face, normal);
+                if (gap < margin) points[count++] = p - normal * (gap * 0.5f);
+            }
+            return count;
+        }
+
+        static Vector2 Axis(float angle, int k) =>
+            k == 0 ? new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle)) : new Vector2(-(float)Math.Sin(angle), (float)Math.Cos(angle));
+
+        /// <summary>Half the length of a box's shadow on an axis.</summary>
+        static float Extent(Vector2 h, float angle, Vector2 axis) =>
+            Math.Abs(Vector2.Dot(axis, Axis(angle, 0))) * h.X + Math.Abs(Vector2.Dot(axis, Axis(angle, 1))) * h.Y;
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Farseer Physics: a small 2D physics of its own, written from what GameplayScreen calls.
-// Sequential impulses on circle contacts, in sub-steps short enough that nothing tunnels.
+// Sequential impulses on circle and box contacts, in sub-steps short enough that nothing tunnels.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -41,6 +41,7 @@ namespace FarseerPhysics.Dynamics
         readonly Dictionary<long, Contact> contacts = new Dictionary<long, Contact>();
         readonly List<Entry> statics = new List<Entry>(), tall = new List<Entry>();
         readonly List<Pair> pairs = new List<Pair>();
+        readonly Vector2[] points = new Vector2[2];
         readonly List<Contact> begun = new List<Contact>(), ended = new List<Contact>(), active = new List<Contact>();
         static readonly Comparison<Entry> ByBottom = (a, b) => a.Min.Y.CompareTo(b.Min.Y);
         Body[] snapshot = new Body[0];
@@ -53,10 +54,9 @@ namespace FarseerPhysics.Dynamics
 
         internal void AddBody(Body b) => bodies.Add(b);
 
-        /// <summary>Takes the body out; its live contacts raise OnSeparation.</summary>
+        /// <summary>Takes the body out; its enabled contacts raise OnSeparation.</summary>
         public void RemoveBody(Body body)
         {
-            if (body == null || body.world != this) return;
             bodies.Remove(body);
             body.world = null;
             List<Contact> gone = new List<Contact>();
@@ -67,7 +67,6 @@ namespace FarseerPhysics.Dynamics
 
         public void Step(float dt)
         {
-            if (!(dt > 0)) return;
             count = bodies.Count;
             if (snapshot.Length < count) snapshot = new Body[count * 2];
             bodies.CopyTo(snapshot);
@@ -177,15 +176,17 @@ namespace FarseerPhysics.Dynamics
                 b.angVel += b.stepTorque * b.invI * h;
             }
 
-            begun.Clear();
             FindPairs(Margin);
             foreach (Pair p in pairs) Touch(p.A, p.B);
 
-            // Events: first the pairs that stopped touching, then the new ones.
+            // Events: first the pairs that stopped touching, then those not enabled yet: a contact
+            // whose OnCollision said no is asked again while the shapes overlap.
             ended.Clear();
             foreach (Contact c in contacts.Values) if (c.Stamp != stamp) ended.Add(c);
             foreach (Contact c in ended) contacts.Remove(c.Key);
             foreach (Contact c in ended) Separate(c);
+            begun.Clear();
+            foreach (Contact c in contacts.Values) if (!c.Enabled) begun.Add(c);
             foreach (Contact c in begun)
             {
                 bool a = c.A.RaiseCollision(c.B, c, c.Normal);
@@ -202,12 +203,12 @@ namespace FarseerPhysics.Dynamics
             foreach (Body b in moving) { b.pos += b.vel * h; b.angle += b.angVel * h; }
 
             // Push overlapping bodies apart (positions only, so no energy is added).
-            Vector2 n, point;
+            Vector2 n;
             float depth;
             for (int k = 0; k < PositionIterations; k++)
                 foreach (Contact c in active)
                 {
-                    Measure(c.A, c.B, out n, out depth, out point);
+                    Measure(c.A, c.B, out n, out depth, points);
                     Body a = c.A.Body, b = c.B.Body;
                     float im = a.invMass + b.invMass, push = Math.Min(0.4f * (depth - Slop), 2f);
                     if (push <= 0 || im <= 0) continue;
@@ -216,31 +217,40 @@ namespace FarseerPhysics.Dynamics
                 }
         }
 
-        /// <summary>A is a circle; the normal points from B toward A.</summary>
-        static bool Measure(Fixture a, Fixture b, out Vector2 n, out float depth, out Vector2 point)
+        /// <summary>A is the circle, if one of them is; the normal points from B toward A. Fills
+        /// points and tells how many touch: none, one, or two where box faces meet.</summary>
+        static int Measure(Fixture a, Fixture b, out Vector2 n, out float depth, Vector2[] points)
         {
-            float r = ((CircleShape)a.shape).Radius, margin = a.IsSensor || b.IsSensor ? 0 : Margin;
-            CircleShape cb = b.shape as CircleShape;
-            if (cb != null) return Collide.Circles(a.Body.pos, r, b.Body.pos, cb.Radius, margin, out n, out depth, out point);
+            float margin = a.IsSensor || b.IsSensor ? 0 : Margin;
+            CircleShape ca = a.shape as CircleShape, cb = b.shape as CircleShape;
+            if (ca == null)
+                return Collide.Boxes(a.Body.pos, a.Body.angle, ((PolygonShape)a.shape).Half,
+                                     b.Body.pos, b.Body.angle, ((PolygonShape)b.shape).Half, margin, out n, out depth, points);
+            if (cb != null) return Collide.Circles(a.Body.pos, ca.Radius, b.Body.pos, cb.Radius, margin, out n, out depth, out points[0]) ? 1 : 0;
             PolygonShape pb = (PolygonShape)b.shape;
-            return Collide.CircleBox(a.Body.pos, r, b.Body.pos, b.Body.angle, pb.Half, margin, out n, out depth, out point);
+            return Collide.CircleBox(a.Body.pos, ca.Radius, b.Body.pos, b.Body.angle, pb.Half, margin, out n, out depth, out points[0]) ? 1 : 0;
         }
 
         void Touch(Fixture a, Fixture b)
         {
             if (!a.Accepts(b)) return;
             if (!(a.shape is CircleShape)) { Fixture t = a; a = b; b = t; }
-            if (!(a.shape is CircleShape)) return;   // rectangle against rectangle is not simulated
             long key = a.id < b.id ? ((long)a.id << 32) | (uint)b.id : ((long)b.id << 32) | (uint)a.id;
             Contact c;
             if (contacts.TryGetValue(key, out c) && c.A != a) { Fixture t = a; a = b; b = t; }
-            Vector2 n, point;
+            Vector2 n;
             float depth;
-            if (!Measure(a, b, out n, out depth, out point)) return;
-            if (c == null) begun.Add(contacts[key] = c = new Contact(a, b, key));
-            c.Stamp = stamp; c.Normal = n; c.Depth = depth; c.Point = point;
+            int touching = Measure(a, b, out n, out depth, points);
+            if (touching == 0) return;
+            if (c == null) contacts[key] = c = new Contact(a, b, key);
+            c.Stamp = stamp; c.Normal = n; c.Depth = depth; c.Count = touching;
+            points.CopyTo(c.Points, 0);
         }
 
-        static void Separate(Contact c) { c.A.RaiseSeparation(c.B); c.B.RaiseSeparation(c.A); }
+        /// <summary>Only a contact that was enabled raises OnSeparation.</summary>
+        static void Separate(Contact c)
+        {
+            if (c.Enabled) { c.A.RaiseSeparation(c.B); c.B.RaiseSeparation(c.A); }
+        }
     }
 }
