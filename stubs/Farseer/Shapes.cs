@@ -102,26 +102,27 @@ namespace FarseerPhysics.Collision
         internal static int Boxes(Vector2 a, float angleA, Vector2 ha, Vector2 b, float angleB, Vector2 hb, float margin,
                                   out Vector2 n, out float depth, Vector2[] points)
         {
+            // Each box's own axes, turned once.
+            Vector2 ua = Axis(angleA), va = new Vector2(-ua.Y, ua.X), ub = Axis(angleB), vb = new Vector2(-ub.Y, ub.X);
             Vector2 d = a - b;
             n = Vector2.UnitY;
             depth = float.MaxValue;
             bool onB = true;
             for (int k = 0; k < 4; k++)
             {
-                Vector2 axis = Axis(k < 2 ? angleB : angleA, k % 2);
-                float overlap = Extent(ha, angleA, axis) + Extent(hb, angleB, axis) - Math.Abs(Vector2.Dot(d, axis));
+                Vector2 axis = k == 0 ? ub : k == 1 ? vb : k == 2 ? ua : va;
+                float overlap = Extent(ha, ua, va, axis) + Extent(hb, ub, vb, axis) - Math.Abs(Vector2.Dot(d, axis));
                 if (overlap < depth) { depth = overlap; n = Vector2.Dot(d, axis) < 0 ? -axis : axis; onB = k < 2; }
             }
             if (depth <= -margin) return 0;
 
             // The face: its outward normal, middle, direction and half length.
             Vector2 normal = onB ? n : -n, hf = onB ? hb : ha, hi = onB ? ha : hb;
-            float angleF = onB ? angleB : angleA, angleI = onB ? angleA : angleB;
-            Vector2 face = (onB ? b : a) + normal * Extent(hf, angleF, normal), along = new Vector2(-normal.Y, normal.X);
-            float length = Extent(hf, angleF, along);
+            Vector2 uf = onB ? ub : ua, vf = onB ? vb : va, u = onB ? ua : ub, v = onB ? va : vb;
+            Vector2 face = (onB ? b : a) + normal * Extent(hf, uf, vf, normal), along = new Vector2(-normal.Y, normal.X);
+            float length = Extent(hf, uf, vf, along);
 
             // The edge of the other box that faces it most.
-            Vector2 u = Axis(angleI, 0), v = Axis(angleI, 1);
             bool acrossU = Math.Abs(Vector2.Dot(u, normal)) >= Math.Abs(Vector2.Dot(v, normal));
             Vector2 facing = acrossU ? u : v;
             if (Vector2.Dot(facing, normal) > 0) facing = -facing;
@@ -130,20 +131,20 @@ namespace FarseerPhysics.Collision
             float s1 = Vector2.Dot(e1 - face, along), s2 = Vector2.Dot(e2 - face, along);
 
             int count = 0;
-            foreach (float s in new[] { s1, s2 })
+            for (int i = 0; i < 2; i++)
             {
-                Vector2 p = Vector2.Lerp(e1, e2, MathHelper.Clamp((MathHelper.Clamp(s, -length, length) - s1) / (s2 - s1), 0, 1));
+                float s = MathHelper.Clamp(i == 0 ? s1 : s2, -length, length);
+                Vector2 p = Vector2.Lerp(e1, e2, MathHelper.Clamp((s - s1) / (s2 - s1), 0, 1));
                 float gap = Vector2.Dot(p - face, normal);
                 if (gap < margin) points[count++] = p - normal * (gap * 0.5f);
             }
             return count;
         }
 
-        static Vector2 Axis(float angle, int k) =>
-            k == 0 ? new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle)) : new Vector2(-(float)Math.Sin(angle), (float)Math.Cos(angle));
+        static Vector2 Axis(float angle) => new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle));
 
-        /// <summary>Half the length of a box's shadow on an axis.</summary>
-        static float Extent(Vector2 h, float angle, Vector2 axis) =>
-            Math.Abs(Vector2.Dot(axis, Axis(angle, 0))) * h.X + Math.Abs(Vector2.Dot(axis, Axis(angle, 1))) * h.Y;
+        /// <summary>Half the length of the shadow on an axis of a box with half sizes h along u and v.</summary>
+        static float Extent(Vector2 h, Vector2 u, Vector2 v, Vector2 axis) =>
+            Math.Abs(Vector2.Dot(axis, u)) * h.X + Math.Abs(Vector2.Dot(axis, v)) * h.Y;
     }
 }
