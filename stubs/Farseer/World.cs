@@ -176,6 +176,7 @@ namespace FarseerPhysics.Dynamics
                 b.angVel += b.stepTorque * b.invI * h;
             }
 
+            begun.Clear();
             FindPairs(Margin);
             foreach (Pair p in pairs) Touch(p.A, p.B);
 
@@ -185,8 +186,6 @@ namespace FarseerPhysics.Dynamics
             foreach (Contact c in contacts.Values) if (c.Stamp != stamp) ended.Add(c);
             foreach (Contact c in ended) contacts.Remove(c.Key);
             foreach (Contact c in ended) Separate(c);
-            begun.Clear();
-            foreach (Contact c in contacts.Values) if (!c.Enabled) begun.Add(c);
             foreach (Contact c in begun)
             {
                 bool a = c.A.RaiseCollision(c.B, c, c.Normal);
@@ -245,6 +244,7 @@ namespace FarseerPhysics.Dynamics
             if (c == null) contacts[key] = c = new Contact(a, b, key);
             c.Stamp = stamp; c.Normal = n; c.Depth = depth; c.Count = touching;
             points.CopyTo(c.Points, 0);
+            if (!c.Enabled) begun.Add(c);
         }
 
         /// <summary>Only a contact that was enabled raises OnSeparation.</summary>
