@@ -83,6 +83,9 @@ namespace Tests
         static IEnumerable<Func<bool>> SaveAndResume(GameRun run)
         {
             yield return run.StartRound(1);
+            // The round spawns its platforms up to this height first: they are cleared with the rest.
+            run.Drop(0, 0, 2015);
+            yield return run.Frames(3);
             run.ClearPlatforms();
             run.Platform(8, 0, 2000);
             run.Drop(0, 0, 2015);
