@@ -170,7 +170,7 @@ namespace AvatarRagdollsEngine
         float waterLevel = -22f;
 
         Vector3 CameraPos;
-        float maxDistance;
+        float[] maxDistance = new float[4];
         float Xsweep;
         float Ysweep;
 
@@ -663,8 +663,17 @@ namespace AvatarRagdollsEngine
         /// </summary>
         public override void UnloadContent()
         {
+            ScreenManager.Game.Components.Remove(explosionParticles);
+            ScreenManager.Game.Components.Remove(explosionSmokeParticles);
+            ScreenManager.Game.Components.Remove(projectileTrailParticles);
+            ScreenManager.Game.Components.Remove(smokePlumeParticles);
+            ScreenManager.Game.Components.Remove(fireParticles);
+
             explosionParticles.Dispose();
             explosionSmokeParticles.Dispose();
+            projectileTrailParticles.Dispose();
+            smokePlumeParticles.Dispose();
+            fireParticles.Dispose();
 
             content.Unload();
         }
@@ -846,8 +855,9 @@ namespace AvatarRagdollsEngine
                     bouncingball[pivotPlayer].Body.IgnoreGravity = true;
                     winMessage[pivotPlayer] = 4000;
                     for (int i = 0; i < 4; i++)
-                        if (pivotPlayer != i)
+                        if (pivotPlayer != i && localPlayers._isActive[i] && !playerisDead[i])
                             Kill(i);
+                    GAMEISOVER = true;
                 }
 
                 int prevarea = 0;
@@ -1612,6 +1622,8 @@ namespace AvatarRagdollsEngine
                     }
 
                     spriteBatch.End();
+                    // The edges are in screen coordinates, so they are drawn on the whole screen.
+                    ScreenManager.GraphicsDevice.Viewport = oldViewport;
                     DrawViewportEdges(viewport[i], spriteBatch);
                 }
             }
@@ -1745,16 +1757,16 @@ namespace AvatarRagdollsEngine
                     }
                     // The camera pulls back smoothly in proportion to vertical speed, clamped to
                     // 20 units.
-                    maxDistance = MathHelper.Lerp(maxDistance, 
+                    maxDistance[i] = MathHelper.Lerp(maxDistance[i], 
                         -Math.Abs(MathHelper.Clamp(lVel.Y / 5, -20, 20)),
                         0.2f);
 
-                    Vector3 Backwards = new Vector3(Xsweep, Ysweep, cameraDistance[i]-maxDistance);
+                    Vector3 Backwards = new Vector3(Xsweep, Ysweep, cameraDistance[i]-maxDistance[i]);
                     Backwards += new Vector3(0, avatarPos[i].Y, 0);
                     CameraPos = Backwards;
                     view[i] = Matrix.CreateLookAt(Backwards, new Vector3(0, avatarPos[i].Y, 0), Vector3.Up);
 
-                    view[i].Translation += new Vector3(0, -(maxDistance / 15f) /2, 0);
+                    view[i].Translation += new Vector3(0, -(maxDistance[i] / 15f) /2, 0);
 
                     if (localPlayers._avatar[i] != null)
                         localPlayers._avatar[i].View = view[i];

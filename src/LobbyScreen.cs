@@ -75,16 +75,6 @@ namespace AvatarRagdollsEngine
                     localPlayers._animation[i].Update(gameTime.ElapsedGameTime, true);
             }
 
-            // If the game is transitioning on or off, fade it out to black.
-            if (TransitionPosition > 0 || pauseAlpha > 0)
-            {
-                // With no pause cover (pauseAlpha 0) this is 1 - TransitionAlpha; fully covered
-                // (pauseAlpha 1) it lerps halfway, so a fully shown screen fades to 0.5.
-                float alpha = MathHelper.Lerp(1f - TransitionAlpha, 1f, pauseAlpha / 2);
-
-                ScreenManager.FadeBackBufferToBlack(alpha);
-            }
-
             // Counts updates; drives the pulsing text scale and the PRESS START / START GAME
             // toggle.
             blinking++;
@@ -169,8 +159,9 @@ namespace AvatarRagdollsEngine
             for (int i = 0; i < 4; i++)
             {
                 ScreenManager.SpriteBatch.Begin();
-                ScreenManager.SpriteBatch.Draw( blankTexture, new Rectangle(0, 0, 1280, 170),
-                    new Color(0f, 0f, 0f, .15f * TransitionAlpha));
+                if (i == 0)
+                    ScreenManager.SpriteBatch.Draw( blankTexture, new Rectangle(0, 0, 1280, 170),
+                        new Color(0f, 0f, 0f, .15f * TransitionAlpha));
                 // Windows sit 280 px apart starting at x = 100, so at 100, 380, 660 and 940.
                 ScreenManager.SpriteBatch.Draw(avatarWindow, new Vector2(100 + i * 280, 180), Color.White * TransitionAlpha);
 
@@ -228,13 +219,15 @@ namespace AvatarRagdollsEngine
                     ScreenManager.SpriteBatch.DrawString(ScreenManager.Font, text, new Vector2(100 + i * 280 + avatarWindow.Width / 2, 540), COLOR * TransitionAlpha, 0f, c, scale, SpriteEffects.None, 0);
 
                 }
-                ScreenManager.SpriteBatch.Draw( blankTexture, new Rectangle(0, 615, 1280, 105),
-                    new Color(0f, 0f, 0f, .15f * TransitionAlpha));
+                if (i == 0)
+                    ScreenManager.SpriteBatch.Draw( blankTexture, new Rectangle(0, 615, 1280, 105),
+                        new Color(0f, 0f, 0f, .15f * TransitionAlpha));
                 COLOR = Color.White;
                 
                 string TEXT = "[X] load a random Avatar  [Y] load my Avatar";
                 var OFFSET = ScreenManager.Font.MeasureString(TEXT) / 2f;
-                ScreenManager.SpriteBatch.DrawString(ScreenManager.Font, TEXT, new Vector2(ScreenManager.GraphicsDevice.Viewport.Width / 2, 640), COLOR * TransitionAlpha, 0f, OFFSET, 1f, SpriteEffects.None, 0);
+                if (i == 0)
+                    ScreenManager.SpriteBatch.DrawString(ScreenManager.Font, TEXT, new Vector2(ScreenManager.GraphicsDevice.Viewport.Width / 2, 640), COLOR * TransitionAlpha, 0f, OFFSET, 1f, SpriteEffects.None, 0);
 
                 // The sprite batch is ended before the 3D avatar draw so that the avatar renders
                 // after the 2D layer of its slot.
@@ -257,6 +250,16 @@ namespace AvatarRagdollsEngine
                     localPlayers._avatar[i].AmbientLightColor = new Vector3(0.75f, 0.75f, 0.75f) * TransitionAlpha;
                     localPlayers._avatar[i].Draw(localPlayers._animation[i].BoneTransforms, ae);
                 }
+            }
+
+            // If the game is transitioning on or off, fade it out to black.
+            if (TransitionPosition > 0 || pauseAlpha > 0)
+            {
+                // With no pause cover (pauseAlpha 0) this is 1 - TransitionAlpha; fully covered
+                // (pauseAlpha 1) it lerps halfway, so a fully shown screen fades to 0.5.
+                float alpha = MathHelper.Lerp(1f - TransitionAlpha, 1f, pauseAlpha / 2);
+
+                ScreenManager.FadeBackBufferToBlack(alpha);
             }
         }
 
@@ -281,29 +284,23 @@ namespace AvatarRagdollsEngine
         {
             localPlayers.UnloadAvatar((AvatarRenderer)gamer.Tag);
 
-            // The request is stored under the gamer's slot because the callback receives no slot
-            // index and has to find it from this array.
-            results[(int)gamer.PlayerIndex] = AvatarDescription.BeginGetFromGamer(gamer, LoadAvatarDescription, null);
+            // The request is stored under the gamer's slot, and the slot goes with it as its state:
+            // the callback may run before the request is stored, or after a newer one replaced it.
+            results[(int)gamer.PlayerIndex] = AvatarDescription.BeginGetFromGamer(gamer, LoadAvatarDescription, (int)gamer.PlayerIndex);
         }
 
         /// <summary>
-        /// Completion callback. It ends every completed request and clears its entry; if several
-        /// have completed, the last slot scanned supplies index and description.
+        /// Completion callback. It ends its own request, and clears the slot's entry if that is
+        /// still this request.
         /// </summary>
         void LoadAvatarDescription(IAsyncResult result)
         {
             //find Avatar request
             AvatarDescription avatarDescription = null;
-            int index = -1;
-            for (int i = 0; i < 4; i++)
-            {
-                if (results[i] != null && results[i].IsCompleted)
-                {
-                    index = i;
-                    avatarDescription = AvatarDescription.EndGetFromGamer(results[i]);
-                    results[i] = null;
-                }
-            }
+            int index = (int)result.AsyncState;
+            avatarDescription = AvatarDescription.EndGetFromGamer(result);
+            if (results[index] == result)
+                results[index] = null;
 
             // A null or invalid description falls back to a random avatar for that slot.
             if (avatarDescription != null && avatarDescription.IsValid)

@@ -54,6 +54,8 @@ namespace Tests
             bool[] dead = GameRun.Field<bool[]>(round, "playerisDead");
             Assert.True(dead[0] && dead[1] && dead[3] && !dead[2]);
             yield return run.Shown<GameOverScreen>();
+            // The water took the other three: the goal kills no one a second time.
+            Assert.Equal(3, run.Count("electricity"));
         }
     }
 }

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using AvatarRagdollsEngine;
 using FarseerPhysics.Dynamics;
+using Particle3DSample;
 using Xunit;
 
 namespace Tests
@@ -42,6 +44,8 @@ namespace Tests
             yield return run.Press(PlayerIndex.One, Buttons.A);
             yield return run.Shown<MainMenuScreen>();
             Assert.Single(run.Screens.GetScreens());
+            // The round takes its particle systems out of the game with it.
+            Assert.Empty(run.TheGame.Components.OfType<ParticleSystem>());
         }
 
         [Fact]
