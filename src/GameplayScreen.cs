@@ -60,10 +60,10 @@ namespace AvatarRagdollsEngine
         SpriteFont font;
 
         float CameraDefaultDistance = 88;
-        const float CameraDefaultArc = 0.7853982f;
-        const float CameraDefaultRotation = 3.1415926535897931f;
-        float cameraArc = 0.7853982f;
-        float cameraRotation = 3.1415927f;
+        const float CameraDefaultArc = MathHelper.PiOver4;
+        const float CameraDefaultRotation = MathHelper.Pi;
+        float cameraArc = MathHelper.PiOver4;
+        float cameraRotation = MathHelper.Pi;
 
         Dictionary<int, Texture2D> number;
 
