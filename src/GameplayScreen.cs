@@ -408,7 +408,7 @@ namespace AvatarRagdollsEngine
                     saveDevice.Load(((GameStateManagementGame)ScreenManager.Game).container, localPlayers._gamer[(int)(ControllingPlayer.Value)] + "-savedgame.xml", Deserialize);
                 }
             }
-            bool xx = false;
+            bool resumed = false;
             // A savedHeight of zero means there is no save, so the balls start at height 7. Any
             // other value resumes the game from that height.
             if (savedHeight == 0)
@@ -418,7 +418,7 @@ namespace AvatarRagdollsEngine
             }
             else
             {
-                xx = true;
+                resumed = true;
                 CHECKPOINT[(int)(ControllingPlayer.Value)] = savedHeight * WORLDCONVERSIONFACTOR;
                 // The physics height is turned into a platform index (16 units per platform) and
                 // then rounded down to a multiple of 50, so that spawning restarts at the start of
@@ -473,7 +473,7 @@ namespace AvatarRagdollsEngine
             }
 
             // A resumed game starts on a checkpoint platform
-            if (xx)
+            if (resumed)
             {
                 int tempT = 6;
                 Vector2 temp2 = new Vector2(-30f, (float)savedHeight - 12f);
@@ -512,7 +512,7 @@ namespace AvatarRagdollsEngine
                     t = 8;
                 }
                 // Make sure a new game gets at least one checkpoint in the first area
-                if (!xx && i == lastAreaSpawned + 49 && !checkpointPlaced)
+                if (!resumed && i == lastAreaSpawned + 49 && !checkpointPlaced)
                     t = 8;
 
                 fix.Body.SetTransform(temp2, MathHelper.ToRadians(0));
