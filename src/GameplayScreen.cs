@@ -1555,7 +1555,7 @@ namespace AvatarRagdollsEngine
 
                     // The HUD scales with viewport height relative to 720. The 0.15 bump keeps
                     // text readable in half-height split screens.
-                    float h3 = (float)ScreenManager.GraphicsDevice.Viewport.Height / (float)720;
+                    float h3 = ScreenManager.GraphicsDevice.Viewport.Height / 720f;
                     if ( h3 < 0.7f)
                         h3 += 0.15f;
                     spriteBatch.Draw(pixel, new Rectangle(0, 68, ScreenManager.GraphicsDevice.Viewport.Width, (int)(94 * h3)), new Color(0, 0, 0, 128));
