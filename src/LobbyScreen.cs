@@ -308,10 +308,9 @@ namespace AvatarRagdollsEngine
             else 
                 localPlayers.LoadRandomAvatar(ref localPlayers._avatar[index]);
 
-            const int count1 = 71;
             // A fresh list of 71 identity matrices for the slot; a Z rotation of 0 degrees is also
             // identity, so entries 20 and 22 stay identity.
-            localPlayers._AvatarBoneTransforms[index] = Enumerable.Repeat(Matrix.Identity, count1).ToList();
+            localPlayers._AvatarBoneTransforms[index] = Enumerable.Repeat(Matrix.Identity, 71).ToList();
             localPlayers._AvatarBoneTransforms[index][22] = Matrix.CreateRotationZ(MathHelper.ToRadians(0));
             localPlayers._AvatarBoneTransforms[index][20] = Matrix.CreateRotationZ(MathHelper.ToRadians(0));
 
